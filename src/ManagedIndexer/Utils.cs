@@ -1,0 +1,11 @@
+namespace ManagedIndexer;
+
+/// <summary>
+/// Has no members besides an empty constructor.
+/// </summary>
+public class Utils
+{
+    public Utils()
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Translators;
+
+/// <summary>
+/// Has no members besides an empty constructor.
+/// </summary>
+public class FromNewToOld
+{
+    public FromNewToOld()
+    {
+    }
+}
