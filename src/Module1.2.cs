@@ -1304,4 +1304,36 @@ internal partial class Module1
     internal unsafe static void DestroyCException(CException* p)
     {
     }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool doo(byte[] data, char* path)
+    {
+        throw new NotImplementedException();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool doq(char* libraryName, char* moniker)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal unsafe static int dqo(char* libraryId, char* familyId, [MarshalAs(UnmanagedType.U1)] bool bActive)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal unsafe static void gcc(long* userID, ATL.StringHandle* ticket, ATL.StringHandle* remoteHost, ATL.StringHandle* userName, ATL.StringHandle* password, ATL.StringHandle* knowledgeVault, AccessOptionEnum* accessOption, bool* canEdit)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static void dua()
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static void duc()
+    {
+        throw new NotImplementedException();
+    }
 }

@@ -980,4 +980,46 @@ internal partial class Module1
         *pRetVal = -1;
         return 0;
     }
+
+    static bool enabledFlag;
+
+    internal static unsafe Indexer.Generator.ColInfo* ConstructColumnInfo(Indexer.Generator.ColInfo* p)
+    {
+        memset(p, 0, 96ul);
+        return p;
+    }
+
+    /// <summary>
+    /// Stores the generator at offset 0 and a copy of the column name at offset 8.
+    /// </summary>
+    internal static unsafe void InitializeColumnInfo(Indexer.Generator.ColInfo* p, Indexer.Generator* pGen, char* szName)
+    {
+        ((long*)p)[0] = (long)pGen;
+        ((long*)p)[1] = (long)CopyText(szName);
+    }
+
+    internal static unsafe void ReleaseColumnInfo(Indexer.Generator.ColInfo* p)
+    {
+        ReleaseString((ATL.StringHandle*)((long*)p + 1));
+    }
+
+    internal static unsafe int CreateFamilyFromIpt(char* szFullNewFamily, char* szIptFilesPath, C4.Library* pSourceLib, Application* pInvApp, ATL.StringHandle* retIndex)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int ProcessFamilyXml(CPrivateCache* p, char* szFamilyId, char* szLibraryId, char* szFamilyXml, bool bStore, char** pRetVal, bool bReserved, char* szReserved1, char* szReserved2)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe bool FamilyExists(char* szLibraryId, char* szFamilyId)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe bool TranslateToc(Translators.CTocTranslator* p, char* bstrOld, char** pbstrRet)
+    {
+        throw new NotImplementedException();
+    }
 }

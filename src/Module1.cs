@@ -425,4 +425,14 @@ internal partial class Module1
         }
         return null;
     }
+
+    internal static Value[] czf(string displayName)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static CategoryParameter czh(CategoryParameterType schemaParameter)
+    {
+        throw new NotImplementedException();
+    }
 }

@@ -461,4 +461,29 @@ internal partial class CopyFamToLibProc
         }
         return null;
     }
+
+    bool Initialize(string[] familyIds, string[] sourceLibsIds, string destLibId, bool bMergeAllAvailableSrcLibs)
+    {
+        throw new NotImplementedException();
+    }
+
+    bool AnalyseInput(string changeDescXML)
+    {
+        throw new NotImplementedException();
+    }
+
+    void ProcessCopyOrMove(ref string[] retFams)
+    {
+        throw new NotImplementedException();
+    }
+
+    bool IsPublishToSelf(string famId)
+    {
+        throw new NotImplementedException();
+    }
+
+    bool IsSameFamForCopyTo(string famId)
+    {
+        throw new NotImplementedException();
+    }
 }
