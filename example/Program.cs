@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 /// The host's part: each command makes what the CAD host would hand in (a business-logic block,
 /// BSTR-like strings), calls the library's entry function and prints what came back.
 /// </summary>
-internal static unsafe class Program
+internal static unsafe partial class Program
 {
     static int Main(string[] args)
     {

@@ -17,6 +17,7 @@ using System.Runtime.InteropServices;
 
 namespace C4
 {
+    // A configured library: its attach name (a CString) first.
     [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct Library { }
 }
 
@@ -34,7 +35,7 @@ internal unsafe partial class Module1
     internal static bool cwc(C4.Library* p) => throw new NotImplementedException();
     internal static C4.Library* cvu(C4.Library* p) => throw new NotImplementedException();
     internal static bool cwd(C4.Library* p) => throw new NotImplementedException();
-    internal static ATL.StringHandle* GetLibraryName(C4.Library* p) => throw new NotImplementedException();
+    internal static ATL.StringHandle* GetLibraryName(C4.Library* p) => (ATL.StringHandle*)p;
     internal static Application* fwu() => throw new NotImplementedException();
     internal static CEncapFamily* egp(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings) => throw new NotImplementedException();
     internal static AFX_MSGMAP* dyg() => throw new NotImplementedException();
