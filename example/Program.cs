@@ -20,6 +20,15 @@ internal static unsafe partial class Program
         switch (a[0])
         {
             // Content server jobs.
+            case "delete-object": Console.WriteLine(Module1.DeleteLibraryObject(Str(a[1]), Str(a[2]))); break;
+            case "delete-category": Console.WriteLine(Module1.DeleteLibraryCategory(Str(a[1]), Str(a[2]), Str(a[3]))); break;
+            case "resolve-library": ResolveLibrary(a[1]); break;
+            case "save-icon": Console.WriteLine(Module1.SaveFamilyIcon(Str(a[1]), Str(a[2]), Str(a[3]))); break;
+            case "export-templates": Console.WriteLine(Module1.ExportFamilyTemplates(Str(a[1]), Str(a[2]), Str(a[3]))); break;
+            case "invalidate": Invalidate(a[1], a[2]); break;
+            case "revision": Revision(a[1], a[2]); break;
+            case "family-package": PrintPackage(Module1.GetFamilyPackage(new SignInUtil(), a[1], Str(a[2]))); break;
+            case "build-package": BuildPackage(a[1], a[2]); break;
             // Copy and move.
             // Categories, new families, private cache, TOC translator.
             // Engine jobs.

@@ -255,7 +255,7 @@ internal partial class Module1
         *(long*)p = (long)data;
         if (data == null)
         {
-            _com_issue_error(unchecked((int)2147024882));
+            _com_issue_error(-2147024882);
         }
     }
 
@@ -316,7 +316,7 @@ internal partial class Module1
         // both before any server call.
         if (array[0].Equals(Guid.Empty))
         {
-            return unchecked((int)2147467259);
+            return -2147467259;
         }
         KnowledgeLibrary[] array2 = null;
         try
@@ -326,14 +326,14 @@ internal partial class Module1
         catch (Exception ex)
         {
             Debug.WriteLine(ex.ToString());
-            return unchecked((int)2147467259);
+            return -2147467259;
         }
         if (array2 != null && array2.Length >= 1)
         {
             *libLongId = (int)array2[0].Id;
             return 0;
         }
-        return unchecked((int)2147467259);
+        return -2147467259;
     }
 
     internal unsafe static void DestroyFamilyMapBase(NativeLayouts.NativeBlock16Part48* p)
@@ -582,7 +582,7 @@ internal partial class Module1
         catch (Exception value)
         {
             Debug.WriteLine(value.ToString());
-            return unchecked((int)2147467259);
+            return -2147467259;
         }
         int result2;
         if (!result)
@@ -813,72 +813,72 @@ internal partial class Module1
     internal unsafe static int GetLibraryLanguages(CClientBusinessLogic* p, char* bstrLibraryId, char* bstrLanguage, [MarshalAs(UnmanagedType.U1)] bool bEnumOnly, char** pbstrRet)
     {
         // Reports E_NOTIMPL to COM callers.
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int GetLibraryIcons(CClientBusinessLogic* p, tagSAFEARRAY* pLibraryIds, tagSAFEARRAY** ppIcons)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int GetCategoryLanguages(CClientBusinessLogic* p, char* bstrCatId, char* bstrLibraryId, char* bstrLanguageID, [MarshalAs(UnmanagedType.U1)] bool bEnumOnly, char** pbstrRet)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckCategoryStrings(CClientBusinessLogic* p, char* bstrCatId, char* bstrLibraryId, char* bstrCategoryStrings, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckCategoryIcon(CClientBusinessLogic* p, char* bstrCatId, char* bstrLibraryId, char* bstrIconFile, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyExists(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int GetFamilyName(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char** pbstrRet)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyProperties(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrProps, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyTemplate(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrTemplate, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyTemplateFile(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrTemplate, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyParameterMap(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrParameterMap, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int GetFamilyLanguages(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrLanguageID, [MarshalAs(UnmanagedType.U1)] bool bEnumOnly, char** pbstrRet)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyStrings(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrFamilyStrings, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int CheckFamilyFile(CClientBusinessLogic* p, char* bstrFamilyId, char* bstrLibraryId, char* bstrFile, short* pRetVal)
     {
-        return unchecked((int)2147467263);
+        return -2147467263;
     }
 
     internal unsafe static int GetUserSecurityInfo(CClientBusinessLogic* p, long* userID, ATL.StringHandle* Ticket, ATL.StringHandle* RemoteHost, ATL.StringHandle* UserName, ATL.StringHandle* Password, ATL.StringHandle* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
@@ -900,7 +900,7 @@ internal partial class Module1
         bool flag = IsSignedInAnonymously();
         if (!flag)
         {
-            return unchecked((int)2147467259);
+            return -2147467259;
         }
         Centrum* ptr = cpk();
         if (bLibConfigChanged)
@@ -991,7 +991,7 @@ internal partial class Module1
         {
             return (ReferenceKeyManager*)num;
         }
-        _com_issue_error(unchecked((int)2147467261));
+        _com_issue_error(-2147467261);
         return null;
     }
 
@@ -1007,7 +1007,7 @@ internal partial class Module1
         {
             return (Documents*)num;
         }
-        _com_issue_error(unchecked((int)2147467261));
+        _com_issue_error(-2147467261);
         return null;
     }
 
@@ -1023,7 +1023,7 @@ internal partial class Module1
         {
             return (Document*)num;
         }
-        _com_issue_error(unchecked((int)2147467261));
+        _com_issue_error(-2147467261);
         return null;
     }
 
@@ -1083,7 +1083,7 @@ internal partial class Module1
     {
         if (!eef(p))
         {
-            return unchecked((int)2147467259);
+            return -2147467259;
         }
         int result = SafeArrayUnlock(*(long*)p);
         if (result >= 0)
@@ -1249,7 +1249,7 @@ internal partial class Module1
             *(long*)p = (long)data;
             if (data == null)
             {
-                _com_issue_error(unchecked((int)2147024882));
+                _com_issue_error(-2147024882);
             }
         }
         return (char**)(*(long*)p);
@@ -1285,7 +1285,7 @@ internal partial class Module1
         }
         if (data == null)
         {
-            _com_issue_error(unchecked((int)2147024882));
+            _com_issue_error(-2147024882);
         }
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
@@ -1308,32 +1308,107 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool doo(byte[] data, char* path)
     {
-        throw new NotImplementedException();
+        if (data == null || data.Length == 0)
+        {
+            return false;
+        }
+        try
+        {
+            File.WriteAllBytes(new string(path), data);
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine(ex.ToString());
+            return false;
+        }
+        return true;
     }
 
+    /// <summary>
+    /// True when the library (by attach name) holds the family whose id the moniker is.
+    /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool doq(char* libraryName, char* moniker)
     {
-        throw new NotImplementedException();
+        try
+        {
+            ContentServiceMethods.GetAllObjectData(new SignInUtil().SecurityContext, new string(libraryName), new Guid(new string(moniker)), LibrarySchemaNamespace, "Family", (string[][])null);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
+    /// <summary>
+    /// libraryId is the library's attach name, handed to the server as SaveFamilyIcon hands its
+    /// libraryId. E_FAIL for an unknown library or family.
+    /// </summary>
     internal unsafe static int dqo(char* libraryId, char* familyId, [MarshalAs(UnmanagedType.U1)] bool bActive)
     {
-        throw new NotImplementedException();
+        try
+        {
+            ContentServiceMethods.SetFamilyActive(new SignInUtil().SecurityContext, new string(libraryId), new Guid(new string(familyId)), bActive);
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine(ex.ToString());
+            return -2147467259;
+        }
+        return 0;
     }
 
+    /// <summary>
+    /// The sign-in knows only the user's name: a signed-in user has id 1, read-write access and a
+    /// ticket made of name and vault; the anonymous user id 0, read-only access and no ticket.
+    /// The vault is the store's file name, the host this machine.
+    /// </summary>
     internal unsafe static void gcc(long* userID, ATL.StringHandle* ticket, ATL.StringHandle* remoteHost, ATL.StringHandle* userName, ATL.StringHandle* password, ATL.StringHandle* knowledgeVault, AccessOptionEnum* accessOption, bool* canEdit)
     {
-        throw new NotImplementedException();
+        SecurityContext securityContext = new SignInUtil().GetSecurityContext();
+        string vault = Path.GetFileNameWithoutExtension(Environment.GetEnvironmentVariable("CONTENT_SERVER_STORE"));
+        bool signedIn = !securityContext.IsAnonymous;
+        *userID = signedIn ? 1 : 0;
+        SetString(ticket, signedIn ? Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(securityContext.UserName + "@" + vault)) : "");
+        SetString(remoteHost, Environment.MachineName);
+        SetString(userName, securityContext.UserName);
+        SetString(password, "");
+        SetString(knowledgeVault, vault);
+        *accessOption = signedIn ? AccessOptionEnum.kReadWrite : AccessOptionEnum.kReadOnly;
+        *canEdit = signedIn;
     }
 
-    internal static void dua()
+    /// <summary>
+    /// Replaces the CString's text with a heap copy of the text.
+    /// </summary>
+    internal unsafe static void SetString(ATL.StringHandle* p, string text)
     {
-        throw new NotImplementedException();
+        ReleaseString(p);
+        fixed (char* s = text)
+        {
+            *(char**)p = CopyText(s);
+        }
     }
 
-    internal static void duc()
+    /// <summary>
+    /// Releases the library centre that cpk made.
+    /// </summary>
+    internal unsafe static void dua()
     {
-        throw new NotImplementedException();
+        if (centrum != null)
+        {
+            ReleaseString((ATL.StringHandle*)centrum);
+            @delete(centrum);
+            centrum = null;
+        }
+    }
+
+    /// <summary>
+    /// Lets go of the window that asynchronous notifications went to.
+    /// </summary>
+    internal unsafe static void duc()
+    {
+        asyncWindow = null;
     }
 }

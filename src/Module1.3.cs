@@ -1003,23 +1003,179 @@ internal partial class Module1
         ReleaseString((ATL.StringHandle*)((long*)p + 1));
     }
 
+    /// <summary>
+    /// Builds a new family from the new-family XML, file names taken relative to szIptFilesPath,
+    /// and publishes it to the library that its Library attribute names, referenced under the leaf
+    /// of each category tree. With a source library the family starts from the packets of the
+    /// family that its SourceFamily attribute names there. Any failed step gives E_FAIL, and
+    /// nothing is published when a step before publishing fails.
+    /// </summary>
     internal static unsafe int CreateFamilyFromIpt(char* szFullNewFamily, char* szIptFilesPath, C4.Library* pSourceLib, Application* pInvApp, ATL.StringHandle* retIndex)
     {
-        throw new NotImplementedException();
+        try
+        {
+            XmlDocument document = new XmlDocument();
+            document.XmlResolver = null;
+            document.LoadXml(new string(szFullNewFamily));
+            XmlElement family = (XmlElement)document.SelectSingleNode("//Family");
+            foreach (XmlAttribute fileName in family.SelectNodes("Thumbnail/File/@FullFileName|FamilyTemplates/FamilyTemplate/@FileName"))
+            {
+                fileName.Value = Path.Combine(new string(szIptFilesPath), fileName.Value);
+            }
+            // A family without an InternalName gets a fresh id, written back so that the
+            // NewFamilyXML packet names it.
+            string familyId = family.GetAttribute("InternalName");
+            Guid id = string.IsNullOrEmpty(familyId) ? Guid.NewGuid() : new Guid(familyId);
+            family.SetAttribute("InternalName", id.ToString("B"));
+            SignInUtil su = new SignInUtil();
+            Package package = CreateFamilyPackage();
+            string sourceRevision = null;
+            if (pSourceLib != null)
+            {
+                string sourceId = family.GetAttribute("SourceFamily");
+                fixed (char* sourceFamID = sourceId)
+                {
+                    package = BuildFamilyPackage(su, pSourceLib, sourceFamID);
+                }
+                if (package == null)
+                {
+                    return -2147467259;
+                }
+                package = CopyFamilyPackets(package);
+                sourceRevision = GetClientFamilyRevision(su, new Guid(sourceId), new string(GetStringBuffer((ATL.StringHandleBase*)GetLibraryName(pSourceLib))));
+            }
+            if (!UpdateThumbnail(false, family, package) || !UpdateTemplates(false, family, package) || !UpdateHealthStatus(false, family, package) || !AddCategoryParameters(package, (XmlElement)family.SelectSingleNode("Categories")) || !UpdateClientRevision(package, sourceRevision))
+            {
+                return -2147467259;
+            }
+            DeltaPublisher.UpdatePacket(ref package, "NewFamilyXML", null, document);
+            string library = family.GetAttribute("Library");
+            SecurityContext context = su.GetSecurityContext();
+            ProxyObject proxy = new ProxyObject();
+            proxy.InternalName = id;
+            proxy.DisplayName = family.GetAttribute("DisplayName");
+            proxy.TypeName = "Family";
+            proxy.TypeNamespace = LibrarySchemaNamespace;
+            proxy.Packets = PackageMarshaler.ToProxyPackets(package);
+            ContentServiceMethods.PutObjectData(context, library, proxy);
+            foreach (XmlElement tree in family.SelectNodes("Categories/Category"))
+            {
+                // The same leaf as AddCategoryParameters: the first Category child at each level.
+                // The server adds only the categories that the library lacks.
+                string parentId = null;
+                for (XmlElement category = tree; category != null; category = (XmlElement)category.SelectSingleNode("Category"))
+                {
+                    ContentServiceMethods.AddCategory(context, library, parentId, category);
+                    parentId = category.GetAttribute("InternalName");
+                }
+                ContentServiceMethods.AddFamilyReference(context, library, parentId, id);
+            }
+            SetString(retIndex, id.ToString("B"));
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine(ex.ToString());
+            return -2147467259;
+        }
     }
 
+    /// <summary>
+    /// Stores the family XML in the private cache, or looks up the cached XML of the family that
+    /// the given XML's root names by its InternalName and Library attributes. E_FAIL when it is
+    /// not cached or on a file or XML error.
+    /// </summary>
     internal static unsafe int ProcessFamilyXml(CPrivateCache* p, char* szFamilyId, char* szLibraryId, char* szFamilyXml, bool bStore, char** pRetVal, bool bReserved, char* szReserved1, char* szReserved2)
     {
-        throw new NotImplementedException();
+        try
+        {
+            if (bStore)
+            {
+                string path = CachedFamilyPath(new string(szLibraryId), new string(szFamilyId));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, new string(szFamilyXml));
+                return 0;
+            }
+            XmlDocument document = new XmlDocument();
+            document.XmlResolver = null;
+            document.LoadXml(new string(szFamilyXml));
+            string cached = CachedFamilyPath(document.DocumentElement.GetAttribute("Library"), document.DocumentElement.GetAttribute("InternalName"));
+            if (!File.Exists(cached))
+            {
+                return -2147467259;
+            }
+            fixed (char* text = File.ReadAllText(cached))
+            {
+                *pRetVal = CopyText(text);
+            }
+            return 0;
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine(ex.ToString());
+            return -2147467259;
+        }
     }
 
     internal static unsafe bool FamilyExists(char* szLibraryId, char* szFamilyId)
     {
-        throw new NotImplementedException();
+        return File.Exists(CachedFamilyPath(new string(szLibraryId), new string(szFamilyId)));
     }
 
+    /// <summary>
+    /// The cache file of a family: one folder per library under the folder of the setting
+    /// PRIVATE_CACHE_FOLDER (default: a folder under the temp folder), one file per family.
+    /// </summary>
+    internal static string CachedFamilyPath(string libraryId, string familyId)
+    {
+        string folder = Environment.GetEnvironmentVariable("PRIVATE_CACHE_FOLDER");
+        if (string.IsNullOrEmpty(folder))
+        {
+            folder = Path.Combine(Path.GetTempPath(), "CCCCBL-PrivateCache");
+        }
+        SanitizeFolderName(ref libraryId);
+        SanitizeFolderName(ref familyId);
+        return Path.Combine(folder, libraryId, familyId + ".xml");
+    }
+
+    /// <summary>
+    /// Turns a TOC of the older shape, each Family element inside its Category, into the current
+    /// one: each such Family is replaced by a FamilyReference and moved, once per library and
+    /// family, into a Families element under the root. Malformed XML gives false.
+    /// </summary>
     internal static unsafe bool TranslateToc(Translators.CTocTranslator* p, char* bstrOld, char** pbstrRet)
     {
-        throw new NotImplementedException();
+        XmlDocument toc = new XmlDocument();
+        toc.XmlResolver = null;
+        try
+        {
+            toc.LoadXml(new string(bstrOld));
+        }
+        catch (XmlException)
+        {
+            return false;
+        }
+        XmlElement families = toc.DocumentElement["Families"];
+        if (families == null)
+        {
+            families = (XmlElement)toc.DocumentElement.AppendChild(toc.CreateElement("Families"));
+        }
+        System.Collections.Generic.HashSet<string> moved = new System.Collections.Generic.HashSet<string>();
+        // Queried afresh each time, since every pass takes one Family out of its Category.
+        for (XmlElement family = (XmlElement)toc.SelectSingleNode("//Category/Family"); family != null; family = (XmlElement)toc.SelectSingleNode("//Category/Family"))
+        {
+            XmlElement reference = toc.CreateElement("FamilyReference");
+            reference.SetAttribute("InternalName", family.GetAttribute("InternalName"));
+            family.ParentNode.ReplaceChild(reference, family);
+            if (moved.Add(family.GetAttribute("Library") + "/" + family.GetAttribute("InternalName")))
+            {
+                families.AppendChild(family);
+            }
+        }
+        fixed (char* text = toc.OuterXml)
+        {
+            *pbstrRet = CopyText(text);
+        }
+        return true;
     }
 }

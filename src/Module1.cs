@@ -428,11 +428,58 @@ internal partial class Module1
 
     internal static Value[] czf(string displayName)
     {
-        throw new NotImplementedException();
+        Value value = new Value();
+        value.lang = System.Globalization.CultureInfo.CurrentUICulture.Name;
+        value.Value1 = displayName;
+        return new Value[] { value };
     }
 
+    /// <summary>
+    /// Converts a schema parameter as ConvertCategory converts a category: the schema attributes
+    /// first, then any extra XML attributes, Attributes null when there are none.
+    /// </summary>
     internal static CategoryParameter czh(CategoryParameterType schemaParameter)
     {
-        throw new NotImplementedException();
+        CategoryParameter parameter = new CategoryParameter();
+        parameter.InternalName = new Guid(schemaParameter.InternalName);
+        if (schemaParameter.DisplayName != null)
+        {
+            Value[] displayNames = new Value[schemaParameter.DisplayName.Length];
+            for (int i = 0; i < displayNames.Length; i++)
+            {
+                displayNames[i] = new Value();
+                displayNames[i].lang = schemaParameter.DisplayName[i].lang;
+                displayNames[i].Value1 = schemaParameter.DisplayName[i].Value;
+            }
+            parameter.DisplayName = displayNames;
+        }
+        List<CategoryAttribute> attributes = new List<CategoryAttribute>();
+        foreach (AttributeType schemaAttribute in schemaParameter.Attributes ?? new AttributeType[0])
+        {
+            CategoryAttribute attribute = new CategoryAttribute();
+            attribute.Name = schemaAttribute.Name;
+            attribute.Value = schemaAttribute.Value;
+            attributes.Add(attribute);
+        }
+        foreach (XmlAttribute xmlAttribute in schemaParameter.AnyAttr ?? new XmlAttribute[0])
+        {
+            CategoryAttribute attribute = new CategoryAttribute();
+            attribute.Name = xmlAttribute.Name;
+            attribute.Value = xmlAttribute.Value;
+            attributes.Add(attribute);
+        }
+        if (attributes.Count > 0)
+        {
+            parameter.Attributes = attributes.ToArray();
+        }
+        if (schemaParameter.CategoryParameter != null)
+        {
+            parameter.CategoryParameter1 = new CategoryParameter[schemaParameter.CategoryParameter.Length];
+            for (int i = 0; i < schemaParameter.CategoryParameter.Length; i++)
+            {
+                parameter.CategoryParameter1[i] = czh(schemaParameter.CategoryParameter[i]);
+            }
+        }
+        return parameter;
     }
 }

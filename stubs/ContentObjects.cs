@@ -230,6 +230,7 @@ namespace Connectivity.Content.SchemaObjects.Categories
         [XmlElement("DisplayName")] public LocalString[] DisplayName;
         [XmlElement("Attribute")] public AttributeType[] Attributes;
         [XmlElement("CategoryParameter")] public CategoryParameterType[] CategoryParameter;
+        [XmlAnyAttribute] public XmlAttribute[] AnyAttr;
     }
 
     [XmlRoot("Category")]

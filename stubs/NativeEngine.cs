@@ -3,6 +3,10 @@
 // from the content server replacement.
 using System;
 using System.Runtime.InteropServices;
+using System.Xml;
+using CCServerProxies.Content;
+using CCServerProxies.KnowledgeLibrary;
+using CCServerProxies.Security;
 
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct Centrum { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct Application { }
@@ -23,22 +27,107 @@ namespace C4
 
 internal unsafe partial class Module1
 {
-    internal static Centrum* cpk() => throw new NotImplementedException();
-    internal static bool cpo(Centrum* p) => throw new NotImplementedException();
-    internal static bool cpp(Centrum* p) => throw new NotImplementedException();
-    internal static bool cph(Centrum* p) => throw new NotImplementedException();
-    internal static bool cqf(Centrum* p) => throw new NotImplementedException();
-    internal static bool cqg(Centrum* p) => throw new NotImplementedException();
-    internal static bool dpr(CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc) => throw new NotImplementedException();
-    internal static void dqs(HWND__* hWnd) => throw new NotImplementedException();
-    internal static bool cwb(C4.Library* p) => throw new NotImplementedException();
-    internal static bool cwc(C4.Library* p) => throw new NotImplementedException();
-    internal static C4.Library* cvu(C4.Library* p) => throw new NotImplementedException();
-    internal static bool cwd(C4.Library* p) => throw new NotImplementedException();
+    // The centre: a CString with the configured libraries (the setting CONTENT_LIBRARIES) at 0.
+    static Centrum* centrum;
+    static HWND__* asyncWindow;
+    static Application* application;
+    static AFX_MSGMAP* messageMap;
+
+    static SecurityContext EngineContext() => new SignInUtil().SecurityContext;
+
+    // The centre's configured libraries that the server has (all of the store when none are
+    // configured); all tells whether it has every configured one.
+    static KnowledgeLibrary[] CentreLibraries(Centrum* p, out bool all)
+    {
+        string setting = new string(GetStringBuffer((ATL.StringHandleBase*)p));
+        Guid[] ids = setting.Length == 0 ? null : Array.ConvertAll(setting.Split(';'), id => new Guid(id));
+        KnowledgeLibrary[] found = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(EngineContext(), ids, KnowledgeLibraryServiceMethods.CurrentPartitionId);
+        all = ids == null || Array.TrueForAll(ids, id => Array.Exists(found, library => library.InternalName == id));
+        return found;
+    }
+
+    internal static Centrum* cpk()
+    {
+        if (centrum == null)
+        {
+            centrum = (Centrum*)memset(@new(8), 0, 8);
+            cqf(centrum);
+        }
+        return centrum;
+    }
+
+    internal static bool cpo(Centrum* p) => cph(p);
+    internal static bool cpp(Centrum* p) => CentreLibraries(p, out bool all).Length > 0;
+
+    internal static bool cph(Centrum* p)
+    {
+        CentreLibraries(p, out bool all);
+        return all;
+    }
+
+    internal static bool cqf(Centrum* p)
+    {
+        SetString((ATL.StringHandle*)p, Environment.GetEnvironmentVariable("CONTENT_LIBRARIES"));
+        return cph(p);
+    }
+
+    internal static bool cqg(Centrum* p)
+    {
+        ContentServiceMethods.InvalidateCache(EngineContext());
+        return cph(p);
+    }
+
+    // libIDs holds library InternalNames; false when the server lacks one of them. The language
+    // and the local path are not used.
+    internal static bool dpr(CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc)
+    {
+        Guid[] ids = new Guid[((long*)libIDs)[1]];
+        for (int i = 0; i < ids.Length; i++)
+            ids[i] = new Guid(new string((*(char***)libIDs)[i]));
+        SecurityContext sc = EngineContext();
+        KnowledgeLibrary[] libraries = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(sc, ids, KnowledgeLibraryServiceMethods.CurrentPartitionId);
+        if (libraries.Length < ids.Length)
+            return false;
+        XmlDocument toc = new XmlDocument();
+        XmlNode root = toc.AppendChild(toc.CreateElement("Toc"));
+        foreach (KnowledgeLibrary library in libraries)
+            foreach (XmlNode part in ContentServiceMethods.GetLibraryToc(sc, library.Name).DocumentElement.ChildNodes)
+                root.AppendChild(toc.ImportNode(part, true));
+        *(char**)bstrMToc = AllocBstr(toc.OuterXml);
+        return true;
+    }
+
+    internal static void dqs(HWND__* hWnd) => asyncWindow = hWnd;
+
+    // A library is active and valid when the server has a library of its attach name.
+    internal static bool cwb(C4.Library* p) => cvu(p) != null;
+    internal static bool cwc(C4.Library* p) => cvu(p) != null;
+
+    internal static C4.Library* cvu(C4.Library* p)
+    {
+        string name = new string(GetStringBuffer((ATL.StringHandleBase*)GetLibraryName(p)));
+        return Array.Exists(KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(EngineContext(), null, KnowledgeLibraryServiceMethods.CurrentPartitionId), library => library.Name == name) ? p : null;
+    }
+
+    internal static bool cwd(C4.Library* p) => p != null;
     internal static ATL.StringHandle* GetLibraryName(C4.Library* p) => (ATL.StringHandle*)p;
-    internal static Application* fwu() => throw new NotImplementedException();
-    internal static CEncapFamily* egp(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings) => throw new NotImplementedException();
-    internal static AFX_MSGMAP* dyg() => throw new NotImplementedException();
-    internal static void gcx(CWinApp* p) => throw new NotImplementedException();
-    internal static void gcy(CWinApp* p) => throw new NotImplementedException();
+    internal static Application* fwu() => application != null ? application : application = (Application*)memset(@new(8), 0, 8);
+
+    // libraryID is the library's attach name, as the server addresses it.
+    internal static CEncapFamily* egp(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings)
+    {
+        return doq(libraryID, familyID) ? (CEncapFamily*)memset(@new(8), 0, 8) : null;
+    }
+
+    internal static AFX_MSGMAP* dyg() => messageMap != null ? messageMap : messageMap = (AFX_MSGMAP*)memset(@new(8), 0, 8);
+
+    // With no main window the message loop ends at once and the instance exits.
+    internal static void gcx(CWinApp* p) => gcy(p);
+
+    // Exiting releases the centre and the async window.
+    internal static void gcy(CWinApp* p)
+    {
+        dua();
+        duc();
+    }
 }

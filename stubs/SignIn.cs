@@ -9,16 +9,16 @@ public class SignInUtil
 
     public SecurityContext GetSecurityContext()
     {
-        throw new NotImplementedException();
+        return IsSignedInAsAnonymous_Quiet() ? GetAnonymousSecurityContext() : new SecurityContext { UserName = Environment.GetEnvironmentVariable("CONTENT_SERVER_USER") };
     }
 
     public SecurityContext GetAnonymousSecurityContext()
     {
-        throw new NotImplementedException();
+        return new SecurityContext { UserName = "", IsAnonymous = true };
     }
 
     public bool IsSignedInAsAnonymous_Quiet()
     {
-        throw new NotImplementedException();
+        return string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CONTENT_SERVER_USER"));
     }
 }
