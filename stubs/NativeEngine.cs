@@ -39,7 +39,7 @@ internal unsafe partial class Module1
     // configured); all tells whether it has every configured one.
     static KnowledgeLibrary[] CentreLibraries(Centrum* p, out bool all)
     {
-        string setting = new string(GetStringBuffer((ATL.StringHandleBase*)p));
+        string setting = new string(*(char**)p);
         Guid[] ids = setting.Length == 0 ? null : Array.ConvertAll(setting.Split(';'), id => new Guid(id));
         KnowledgeLibrary[] found = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(EngineContext(), ids, KnowledgeLibraryServiceMethods.CurrentPartitionId);
         all = ids == null || Array.TrueForAll(ids, id => Array.Exists(found, library => library.InternalName == id));
@@ -56,6 +56,7 @@ internal unsafe partial class Module1
         return centrum;
     }
 
+    // Ready when valid (every configured library on the server), active when it has any library.
     internal static bool cpo(Centrum* p) => cph(p);
     internal static bool cpp(Centrum* p) => CentreLibraries(p, out bool all).Length > 0;
 
@@ -65,6 +66,8 @@ internal unsafe partial class Module1
         return all;
     }
 
+    // Reloading the configuration re-reads the setting; reloading the locations re-reads the
+    // server's store. Both succeed when the centre is then valid.
     internal static bool cqf(Centrum* p)
     {
         SetString((ATL.StringHandle*)p, Environment.GetEnvironmentVariable("CONTENT_LIBRARIES"));
@@ -105,7 +108,7 @@ internal unsafe partial class Module1
 
     internal static C4.Library* cvu(C4.Library* p)
     {
-        string name = new string(GetStringBuffer((ATL.StringHandleBase*)GetLibraryName(p)));
+        string name = new string(*(char**)GetLibraryName(p));
         return Array.Exists(KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(EngineContext(), null, KnowledgeLibraryServiceMethods.CurrentPartitionId), library => library.Name == name) ? p : null;
     }
 

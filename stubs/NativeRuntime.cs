@@ -66,7 +66,7 @@ namespace ADSK_CMAPI
 internal unsafe partial class Module1
 {
     static readonly int* errnoCell = (int*)Marshal.AllocHGlobal(4);
-    static readonly char* emptyText = (char*)Marshal.AllocHGlobal(2);
+    static readonly char* emptyText = (char*)memset((void*)Marshal.AllocHGlobal(2), 0, 2);
     static IMessageFilter* currentMessageFilter;
 
     // Memory: every block comes from and goes back to the process heap.
@@ -201,7 +201,11 @@ internal unsafe partial class Module1
         return bstr;
     }
 
-    static string BstrText(_bstr_t* p) => *(long*)p == 0L ? null : ((IntPtr)(*(char**)(*(long*)p)) == IntPtr.Zero ? null : new string(*(char**)(*(long*)p)));
+    static string BstrText(_bstr_t* p)
+    {
+        char* text = *(long*)p == 0L ? null : *(char**)*(long*)p;
+        return text == null ? null : new string(text);
+    }
 
     static _bstr_t.Data_t* InitBstrData(_bstr_t.Data_t* data, string text)
     {

@@ -462,28 +462,176 @@ internal partial class CopyFamToLibProc
         return null;
     }
 
+    [return: MarshalAs(UnmanagedType.U1)]
     bool Initialize(string[] familyIds, string[] sourceLibsIds, string destLibId, bool bMergeAllAvailableSrcLibs)
     {
-        throw new NotImplementedException();
+        m_bMergeAllAvailableSrcLibs = bMergeAllAvailableSrcLibs;
+        m_srcItemsToLib = Array.ConvertAll(familyIds, id => (ValueType)new Guid(id));
+        return LoadLibraries(m_bMergeAllAvailableSrcLibs ? m_cntr.GetLibraryIds() : sourceLibsIds, destLibId);
     }
 
+    /// <summary>
+    /// Reads the change description: <ChangeDescription Action="Copy|Move" SourceLibrary=""
+    /// TargetLibrary="" ContainingCategory=""><Item InternalName=""/></ChangeDescription>, each
+    /// item a family or a category. False for an unknown action or library.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
     bool AnalyseInput(string changeDescXML)
     {
-        throw new NotImplementedException();
+        var changeDoc = new System.Xml.XmlDocument();
+        changeDoc.LoadXml(changeDescXML);
+        var changeNd = changeDoc.DocumentElement;
+        var action = changeNd.GetAttribute("Action");
+        if (action != "Copy" && action != "Move")
+            return false;
+
+        m_bPerformDelete = action == "Move";
+        m_containingCatId = changeNd.GetAttribute("ContainingCategory");
+        if (m_containingCatId != string.Empty)
+            m_containingCatId = new Guid(m_containingCatId).ToString("B");
+        var itemNds = changeNd.SelectNodes("Item");
+        m_srcItemsToLib = new ValueType[itemNds.Count];
+        for (var i = 0; i < itemNds.Count; i++)
+            m_srcItemsToLib[i] = new Guid(((System.Xml.XmlElement)itemNds[i]).GetAttribute("InternalName"));
+        return LoadLibraries(new[] { changeNd.GetAttribute("SourceLibrary") }, changeNd.GetAttribute("TargetLibrary"));
     }
 
+    /// <summary>
+    /// Finds the source and target libraries among the configured ones and loads their contents;
+    /// false when the target or every source is unknown.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    bool LoadLibraries(IEnumerable<string> srcLibIds, string destLibId)
+    {
+        foreach (var libId in srcLibIds)
+        {
+            var srcLib = m_cntr.GetLibrary(libId);
+            if (srcLib != null)
+                m_srcLibs[libId] = srcLib.GetLibraryName();
+        }
+        var destLib = m_cntr.GetLibrary(destLibId);
+        if (m_srcLibs.Count == 0 || destLib == null)
+            return false;
+
+        m_destLib = new Guid(destLibId);
+        m_toc = m_cntr.GetToc(m_srcLibs.Values);
+        m_TargetLibToc = m_cntr.GetToc(new[] { destLib.GetLibraryName() });
+        return true;
+    }
+
+    /// <summary>
+    /// Lists the selected categories with their families and the selected families, then copies
+    /// them into the target library in that order; a move also deletes them from the source.
+    /// Item ids are written the server's way, {lowercase guid}.
+    /// </summary>
     void ProcessCopyOrMove(ref string[] retFams)
     {
-        throw new NotImplementedException();
+        foreach (Guid item in m_srcItemsToLib)
+        {
+            var itemId = item.ToString("B");
+            if (m_toc.SelectSingleNode(string.Format("//Categories//Category[@InternalName='{0}']", itemId)) != null)
+            {
+                if (m_bPerformDelete)
+                    PrepareCatsAndFamsForMove(itemId);
+                else
+                    PrepareCatsAndFamsForCopy(itemId);
+            }
+            // A selected family is skipped on the same terms as one under a selected category.
+            else if (!m_bPerformDelete && (IsPublishToSelf(itemId) || IsSaveAsLinkFamily(itemId) || IsSameFamForCopyTo(itemId)))
+                m_hasSkippedFams = true;
+            else if (!m_AllSelItems.Contains(itemId))
+            {
+                m_AllSelItems.Add(itemId);
+                m_SelItemIsFam.Add(itemId, true);
+            }
+        }
+
+        var destName = m_cntr.GetLibrary(m_destLib.ToString()).GetLibraryName();
+        var fams = new List<string>();
+        foreach (var itemId in m_AllSelItems)
+        {
+            m_srcLib = GetLibId(itemId);
+            // The progress bar's text: the item, and a family's category.
+            if (m_bProgBar)
+                Debug.WriteLine(m_SelItemIsFam[itemId] ? GetItemDisplayName(itemId, true) + " (" + GetCatNameFromFamily(itemId) + ")" : GetItemDisplayName(itemId, true));
+
+            if (!m_SelItemIsFam[itemId])
+            {
+                var query = string.Format("//Category[@InternalName='{0}']", itemId);
+                m_copyCatToLibProc.CopyCategory((System.Xml.XmlElement)m_toc.SelectSingleNode(query), destName);
+                continue;
+            }
+
+            // The family keeps its id, attributes and data packets; its ClientRevision gets a new
+            // client revision and keeps the source revision.
+            var srcName = m_cntr.GetLibrary(m_srcLib).GetLibraryName();
+            var famGuid = new Guid(itemId);
+            var package = GetPackageFromServer(srcName, famGuid);
+            UpdateClientRevisionAspect(package, Guid.NewGuid().ToString(), GetSourceFamilyRevision(package));
+            var famNd = (System.Xml.XmlElement)m_toc.SelectSingleNode(string.Format("//Families/Family[@InternalName='{0}']", itemId));
+            CCServerProxies.Content.ContentServiceMethods.PutObjectData(m_sc, destName, new CCServerProxies.Content.ProxyObject
+            {
+                InternalName = famGuid, DisplayName = famNd.GetAttribute("DisplayName"), SourceMoniker = famNd.GetAttribute("SourceMoniker"),
+                LastModifiedTime = famNd.GetAttribute("LastModifiedTime"), TypeName = "Family", TypeNamespace = m_cClientNamespace,
+                Packets = Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageMarshaler.ToProxyPackets(package)
+            });
+
+            // Its categories are made in the target where missing and it is referenced under them.
+            var refQuery = string.Format("//Category[@Library='{0}']/FamilyReference[@InternalName='{1}']", m_srcLib, itemId);
+            var famRefs = new List<System.Xml.XmlElement>();
+            foreach (System.Xml.XmlElement famRef in m_toc.SelectNodes(refQuery))
+            {
+                famRefs.Add(famRef);
+                var catNd = (System.Xml.XmlElement)famRef.ParentNode;
+                m_copyCatToLibProc.CopyCategory(catNd, destName);
+                CCServerProxies.Content.ContentServiceMethods.AddFamilyReference(m_sc, destName, catNd.GetAttribute("InternalName"), famGuid);
+            }
+            fams.Add(itemId);
+            if (!m_bPerformDelete)
+                continue;
+
+            // A moved family leaves the source, and so do the categories it leaves empty.
+            ServerDeleteFamily(srcName, itemId);
+            foreach (var famRef in famRefs)
+            {
+                var catNd = (System.Xml.XmlElement)famRef.ParentNode;
+                catNd.RemoveChild(famRef);
+                DeleteCategories(catNd.GetAttribute("InternalName"));
+            }
+        }
+
+        // Categories a move has emptied go too, the innermost first.
+        for (var i = m_AllSelItems.Count - 1; i >= 0; i--)
+        {
+            if (!m_bPerformDelete || m_SelItemIsFam[m_AllSelItems[i]])
+                continue;
+            m_srcLib = GetLibId(m_AllSelItems[i]);
+            DeleteCategories(m_AllSelItems[i]);
+        }
+        if (m_bProgBar && m_hasSkippedFams)
+            Debug.WriteLine("Some families were skipped.");
+        retFams = fams.ToArray();
     }
 
+    [return: MarshalAs(UnmanagedType.U1)]
     bool IsPublishToSelf(string famId)
     {
-        throw new NotImplementedException();
+        // GetLibId reads the item's kind from m_SelItemIsFam, so a family not listed yet is
+        // entered there for the lookup only.
+        var isListed = m_SelItemIsFam.ContainsKey(famId);
+        if (!isListed)
+            m_SelItemIsFam.Add(famId, true);
+        var libId = GetLibId(famId);
+        if (!isListed)
+            m_SelItemIsFam.Remove(famId);
+        return Guid.TryParse(libId, out var libGuid) && m_destLib.Equals(libGuid);
     }
 
+    [return: MarshalAs(UnmanagedType.U1)]
     bool IsSameFamForCopyTo(string famId)
     {
-        throw new NotImplementedException();
+        // The target holds the family as last modified in the source, so a copy changes nothing.
+        var destName = m_cntr.GetLibrary(m_destLib.ToString()).GetLibraryName();
+        return LibraryHasFamily(destName, famId) && GetFamLastModified(famId, true) == GetFamLastModified(famId, false);
     }
 }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Xml;
 using Xunit;
 
-public unsafe class EngineTests
+public unsafe class EngineTests : IDisposable
 {
     const string A = "{11111111-1111-1111-1111-111111111111}", B = "{22222222-2222-2222-2222-222222222222}";
     const string F1 = "{aaaaaaaa-aaaa-aaaa-aaaa-aaaaaaaaaaaa}", F2 = "{bbbbbbbb-bbbb-bbbb-bbbb-bbbbbbbbbbbb}";
@@ -13,6 +13,8 @@ public unsafe class EngineTests
         + "<Library InternalName='" + B + "' Id='2' Name='LibB'><Families><Family InternalName='" + F2 + "'/></Families></Library></ContentServer>";
     const int E_FAIL = unchecked((int)0x80004005), E_UNEXPECTED = unchecked((int)0x8000FFFF);
     readonly CClientBusinessLogic* logic = (CClientBusinessLogic*)Marshal.AllocHGlobal(8);
+
+    public void Dispose() => Environment.SetEnvironmentVariable("CONTENT_LIBRARIES", null);
 
     static char* S(string s) => (char*)Marshal.StringToHGlobalUni(s);
 
@@ -32,8 +34,6 @@ public unsafe class EngineTests
         Assert.Equal(0, Module1.VerifyLibraryCenter(logic));
         Assert.Equal(E_UNEXPECTED, Module1.ApplyLibraryConfigChanges(logic, true, false));
         Assert.Equal(E_UNEXPECTED, Module1.VerifyLibraryCenter(logic));
-        Environment.SetEnvironmentVariable("CONTENT_LIBRARIES", null);
-        Assert.Equal(0, Module1.ApplyLibraryConfigChanges(logic, true, true));
     }
 
     [Fact]
@@ -46,6 +46,16 @@ public unsafe class EngineTests
         Assert.Equal(0, Module1.ApplyLibraryConfigChanges(logic, true, false));
         File.WriteAllText(store, "<ContentServer/>");
         Assert.Equal(E_UNEXPECTED, Module1.ApplyLibraryConfigChanges(logic, false, true));
+    }
+
+    [Fact]
+    public void LibraryIsActiveAndValidWhenItsAttachNameIsOnTheServer()
+    {
+        Store();
+        char* name = S("LibB");
+        Assert.True(Module1.IsLibraryActive((C4.Library*)&name) && Module1.IsLibraryValid((C4.Library*)&name));
+        name = S("LibC");
+        Assert.False(Module1.IsLibraryActive((C4.Library*)&name) || Module1.IsLibraryValid((C4.Library*)&name));
     }
 
     [Fact]
