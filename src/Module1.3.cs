@@ -1104,10 +1104,7 @@ internal partial class Module1
             {
                 return -2147467259;
             }
-            fixed (char* text = File.ReadAllText(cached))
-            {
-                *pRetVal = CopyText(text);
-            }
+            *pRetVal = AllocBstr(File.ReadAllText(cached));
             return 0;
         }
         catch (Exception ex)
@@ -1172,10 +1169,7 @@ internal partial class Module1
                 families.AppendChild(family);
             }
         }
-        fixed (char* text = toc.OuterXml)
-        {
-            *pbstrRet = CopyText(text);
-        }
+        *pbstrRet = AllocBstr(toc.OuterXml);
         return true;
     }
 }

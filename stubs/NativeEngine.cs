@@ -3,7 +3,6 @@
 // from the content server replacement.
 using System;
 using System.Runtime.InteropServices;
-using System.Xml;
 using CCServerProxies.Content;
 using CCServerProxies.KnowledgeLibrary;
 using CCServerProxies.Security;
@@ -91,12 +90,7 @@ internal unsafe partial class Module1
         KnowledgeLibrary[] libraries = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(sc, ids, KnowledgeLibraryServiceMethods.CurrentPartitionId);
         if (libraries.Length < ids.Length)
             return false;
-        XmlDocument toc = new XmlDocument();
-        XmlNode root = toc.AppendChild(toc.CreateElement("Toc"));
-        foreach (KnowledgeLibrary library in libraries)
-            foreach (XmlNode part in ContentServiceMethods.GetLibraryToc(sc, library.Name).DocumentElement.ChildNodes)
-                root.AppendChild(toc.ImportNode(part, true));
-        *(char**)bstrMToc = AllocBstr(toc.OuterXml);
+        *(char**)bstrMToc = AllocBstr(C4.ManagedCentrum.GetToc(sc, Array.ConvertAll(libraries, library => library.Name)).OuterXml);
         return true;
     }
 

@@ -514,8 +514,8 @@ internal partial class CopyFamToLibProc
             return false;
 
         m_destLib = new Guid(destLibId);
-        m_toc = m_cntr.GetToc(m_srcLibs.Values);
-        m_TargetLibToc = m_cntr.GetToc(new[] { destLib.GetLibraryName() });
+        m_toc = ManagedCentrum.GetToc(m_sc, m_srcLibs.Values);
+        m_TargetLibToc = ManagedCentrum.GetToc(m_sc, new[] { destLib.GetLibraryName() });
         return true;
     }
 

@@ -39,12 +39,12 @@ internal class ManagedCentrum
     /// <summary>
     /// The contents of the libraries with these attach names, merged under one root.
     /// </summary>
-    public System.Xml.XmlDocument GetToc(IEnumerable<string> libNames)
+    public static System.Xml.XmlDocument GetToc(SecurityContext sc, IEnumerable<string> libNames)
     {
         var toc = new System.Xml.XmlDocument();
         var root = toc.AppendChild(toc.CreateElement("Toc"));
         foreach (var libName in libNames)
-            foreach (System.Xml.XmlNode part in CCServerProxies.Content.ContentServiceMethods.GetLibraryToc(m_sc, libName).DocumentElement.ChildNodes)
+            foreach (System.Xml.XmlNode part in CCServerProxies.Content.ContentServiceMethods.GetLibraryToc(sc, libName).DocumentElement.ChildNodes)
                 root.AppendChild(toc.ImportNode(part, true));
         return toc;
     }
