@@ -6,7 +6,7 @@ using Xunit;
 public unsafe class CopyTests
 {
     const string A = "{aaaaaaaa-0000-0000-0000-000000000001}", B = "{bbbbbbbb-0000-0000-0000-000000000002}";
-    const string Ns = "http://www.autodesk.com/msd/plm/schema/library";
+    static readonly string Ns = TestStore.Ns;
 
     static string Id(char kind, int n) => "{" + kind + "0000000-0000-0000-0000-00000000000" + n + "}";
 

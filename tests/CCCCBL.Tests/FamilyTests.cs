@@ -7,7 +7,7 @@ using Xunit;
 
 public unsafe class FamilyTests
 {
-    const string Ns = "http://www.autodesk.com/msd/plm/schema/library";
+    static readonly string Ns = TestStore.Ns;
     const int Fail = -2147467259;
     static readonly string Fam = G(9);
 

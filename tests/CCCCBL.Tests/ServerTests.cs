@@ -16,7 +16,7 @@ public unsafe class ServerTests
     static char* Str(string text) => (char*)Marshal.StringToHGlobalUni(text);
 
     static string Packet(string aspect, string index, string text) =>
-        "<Packet Aspect='" + aspect + "' Namespace='http://www.autodesk.com/msd/plm/schema/library' Index='" + index + "' Format='XML'>" + TestStore.Base64(text) + "</Packet>";
+        "<Packet Aspect='" + aspect + "' Namespace='" + TestStore.Ns + "' Index='" + index + "' Format='XML'>" + TestStore.Base64(text) + "</Packet>";
 
     static string Store(int id = 7) =>
         "<ContentServer><Library InternalName='" + Lib + "' Id='" + id + "' Name='Lib A' DisplayName='A'><Categories>" +

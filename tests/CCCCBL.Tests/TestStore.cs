@@ -7,6 +7,9 @@ using Xunit;
 
 internal static class TestStore
 {
+    /// <summary>The library schema namespace the code writes packets in.</summary>
+    public static readonly string Ns = Module1.CreateFamilyPackage().Objects[0].ObjectTypes[0].TypeNamespace;
+
     /// <summary>
     /// Writes the store XML into a new temp folder, points CONTENT_SERVER_STORE at it, drops the
     /// server's cache and returns the folder.
