@@ -26,4 +26,14 @@ internal static unsafe partial class Program
         Console.WriteLine(Module1.TryLoadLibraryCatalog(null, (CStringArray*)array, Str(""), Str(""), (CComBSTR*)&toc));
         Console.WriteLine(Text(toc));
     }
+
+    // app: the application block as the host's MFC loader would make it.
+    static void App()
+    {
+        CCCCBLApp* app = (CCCCBLApp*)Marshal.AllocHGlobal(sizeof(CCCCBLApp));
+        Console.WriteLine("message map: " + (Module1.GetMessageMap(app) != null));
+        Console.WriteLine("run: " + Module1.RunAppInstance(app));
+        Module1.ExitAppInstance(app);
+        Console.WriteLine("exited");
+    }
 }

@@ -26,7 +26,7 @@ internal static unsafe partial class Program
             case "save-icon": Console.WriteLine(Module1.SaveFamilyIcon(Str(a[1]), Str(a[2]), Str(a[3]))); break;
             case "export-templates": Console.WriteLine(Module1.ExportFamilyTemplates(Str(a[1]), Str(a[2]), Str(a[3]))); break;
             case "invalidate": Invalidate(a[1], a[2]); break;
-            case "revision": Revision(a[1], a[2]); break;
+            case "revision": Revision(a); break;
             case "family-package": PrintPackage(Module1.GetFamilyPackage(new SignInUtil(), a[1], Str(a[2]))); break;
             case "build-package": BuildPackage(a[1], a[2]); break;
             // Copy and move.
@@ -47,6 +47,7 @@ internal static unsafe partial class Program
             case "check-moniker": Console.WriteLine(Module1.CheckLibraryMoniker(logic, Str(a[1]), Str(a[2]))); break;
             case "set-active": Console.WriteLine(Hr(Module1.SetFamilyActiveState(logic, Str(a[1]), Str(a[2]), bool.Parse(a[3])))); break;
             case "user-info": UserInfo(logic); break;
+            case "app": App(); break;
             case "encapsulate": Console.WriteLine(Module1.EncapsulateFamily(logic, Module1.GetApplication(), 0, Str(a[2]), Str(a[1]), false, false) != null ? "block" : "null"); break;
             default:
                 Console.Error.WriteLine("unknown command: " + a[0]);

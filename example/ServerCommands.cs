@@ -24,12 +24,20 @@ internal static unsafe partial class Program
         ResolveLibrary(libraryId);
     }
 
-    static void Revision(string library, string familyId)
+    // With the two revisions after the family id, tags the fetched package (SetClientRevisionAspect)
+    // and prints its result and the package's source revision again.
+    static void Revision(string[] a)
     {
+        string library = a[1], familyId = a[2];
         Package package = Module1.GetContentPackage(library, new Guid(familyId));
         Console.WriteLine("source revision: " + (Module1.GetSourceFamilyRevision(null, package) ?? "(null)"));
         Console.WriteLine("client revision: " + (Module1.GetClientFamilyRevision(new SignInUtil(), new Guid(familyId), library) ?? "(null)"));
-        Console.WriteLine("has source revision: " + Module1.HasSourceRevision(package));
+        Console.WriteLine("has source revision: " + (package == null ? "(null)" : Module1.HasSourceRevision(package).ToString()));
+        if (a.Length > 4)
+        {
+            Console.WriteLine(Module1.SetClientRevisionAspect(null, package, a[3], a[4]));
+            Console.WriteLine("source revision: " + (Module1.GetSourceFamilyRevision(null, package) ?? "(null)"));
+        }
     }
 
     static void PrintPackage(Package package)
