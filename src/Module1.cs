@@ -231,10 +231,10 @@ internal partial class Module1
         XmlNode iconFileNode = categoryNode.SelectSingleNode("Icon/File");
         if (iconFileNode != null)
         {
-            Icon icon = new Icon(iconFileNode.Attributes["FullFileName"].Value.ToString());
             // The icon is loaded from the file named by FullFileName and saved back into memory,
             // so the stored value is the icon's bytes as base64, not the path. If the File element
             // lacks FullFileName, this throws a NullReferenceException.
+            using (Icon icon = new Icon(iconFileNode.Attributes["FullFileName"].Value.ToString()))
             using (MemoryStream stream = new MemoryStream())
             {
                 icon.Save(stream);
