@@ -681,12 +681,12 @@ internal partial class Module1
 
     internal unsafe static void RegisterFirstExitHandler()
     {
-        _atexit_m((delegate*<void>)(&dua));
+        _atexit_m((delegate*<void>)(&ReleaseCentrum));
     }
 
     internal unsafe static void RegisterSecondExitHandler()
     {
-        _atexit_m((delegate*<void>)(&duc));
+        _atexit_m((delegate*<void>)(&ReleaseAsyncWindow));
     }
 
     internal unsafe static void ReleaseFileSpecVector(NativeLayouts.NativeBlock24Slot09* p)
@@ -795,18 +795,18 @@ internal partial class Module1
 
     internal unsafe static AFX_MSGMAP* GetMessageMap(CCCCBLApp* p)
     {
-        return dyg();
+        return GetThisMessageMap();
     }
 
     internal unsafe static void ExitAppInstance(CCCCBLApp* p)
     {
-        gcy((CWinApp*)p);
+        ExitInstance((CWinApp*)p);
     }
 
     internal unsafe static int RunAppInstance(CCCCBLApp* p)
     {
-        gcx((CWinApp*)p);
-        // Returns 1 whatever gcx does.
+        Run((CWinApp*)p);
+        // Returns 1 whatever Run does.
         return 1;
     }
 
@@ -902,7 +902,7 @@ internal partial class Module1
         {
             return -2147467259;
         }
-        Centrum* ptr = cpk();
+        Centrum* ptr = GetCentrum();
         if (bLibConfigChanged)
         {
             // The result of this call is not used; only the null test below guards the pointer.
@@ -914,7 +914,7 @@ internal partial class Module1
         }
         if (bLibConfigChanged)
         {
-            bool flag2 = cqf(ptr);
+            bool flag2 = ReloadLibraryConfig(ptr);
             if (!flag2)
             {
                 return unchecked((int)2147549183);
@@ -922,7 +922,7 @@ internal partial class Module1
         }
         if (bLibLocationsConfigChanged)
         {
-            bool flag3 = cqg(ptr);
+            bool flag3 = ReloadLibraryLocations(ptr);
             if (!flag3)
             {
                 return unchecked((int)2147549183);
@@ -933,12 +933,12 @@ internal partial class Module1
 
     internal unsafe static int VerifyLibraryCenter(CClientBusinessLogic* p)
     {
-        Centrum* ptr = cpk();
+        Centrum* ptr = GetCentrum();
         if (ptr == null)
         {
             return unchecked((int)2147549183);
         }
-        return cph(ptr) ? 0 : unchecked((int)2147549183);
+        return IsValid(ptr) ? 0 : unchecked((int)2147549183);
     }
 
     internal unsafe static int CheckLibraryMoniker(CClientBusinessLogic* p, char* libraryName, char* moniker)
@@ -958,7 +958,7 @@ internal partial class Module1
 
     internal unsafe static CEncapFamily* EncapsulateFamily(CClientBusinessLogic* p, Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, [MarshalAs(UnmanagedType.U1)] bool bWorkWithAllLang, [MarshalAs(UnmanagedType.U1)] bool bDownloadAllFamStrings)
     {
-        return egp(pApp, dwAppCookie, familyID, libraryID, bWorkWithAllLang, bDownloadAllFamStrings);
+        return CreateEncapFamily(pApp, dwAppCookie, familyID, libraryID, bWorkWithAllLang, bDownloadAllFamStrings);
     }
 
     /// <summary>
@@ -1392,9 +1392,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Releases the library centre that cpk made.
+    /// Releases the library centre that GetCentrum made.
     /// </summary>
-    internal unsafe static void dua()
+    internal unsafe static void ReleaseCentrum()
     {
         if (centrum != null)
         {
@@ -1407,7 +1407,7 @@ internal partial class Module1
     /// <summary>
     /// Lets go of the window that asynchronous notifications went to.
     /// </summary>
-    internal unsafe static void duc()
+    internal unsafe static void ReleaseAsyncWindow()
     {
         asyncWindow = null;
     }

@@ -18,21 +18,21 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsCentrumReady(Centrum* p)
     {
-        return cpo(p) ? true : false;
+        return IsReady(p) ? true : false;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsCentrumActive(Centrum* p)
     {
-        return cpp(p) ? true : false;
+        return IsActive(p) ? true : false;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool TryLoadLibraryCatalog(Centrum* p, CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc)
     {
-        return dpr(libIDs, szLanguage, szLocalPath, bstrMToc);
+        return LoadMergedToc(libIDs, szLanguage, szLocalPath, bstrMToc);
     }
     internal static unsafe Application* GetApplication()
     {
-        return fwu();
+        return GetActiveApplication();
     }
     internal static unsafe void ReleaseCentrumState(Centrum* p)
     {
@@ -40,17 +40,17 @@ internal partial class Module1
     }
     internal static unsafe void SetCentrumAsyncWindow(Centrum* p, HWND__* hWndForAsyncNotification)
     {
-        dqs(hWndForAsyncNotification);
+        SetAsyncWindow(hWndForAsyncNotification);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLibraryActive(Library* p)
     {
-        return cwb(p) || cwc(p) ? true : false;
+        return IsOnline(p) || IsCached(p) ? true : false;
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLibraryValid(Library* p)
     {
-        return cwd(cvu(p));
+        return IsValid(FindServerLibrary(p));
     }
     internal static unsafe int GetLibraryConfigXml(CLibraryConfig* p, char** bstrLibConfigXml)
     {

@@ -45,21 +45,21 @@ internal unsafe partial class Module1
         return found;
     }
 
-    internal static Centrum* cpk()
+    internal static Centrum* GetCentrum()
     {
         if (centrum == null)
         {
             centrum = (Centrum*)memset(@new(8), 0, 8);
-            cqf(centrum);
+            ReloadLibraryConfig(centrum);
         }
         return centrum;
     }
 
     // Ready when valid (every configured library on the server), active when it has any library.
-    internal static bool cpo(Centrum* p) => cph(p);
-    internal static bool cpp(Centrum* p) => CentreLibraries(p, out bool all).Length > 0;
+    internal static bool IsReady(Centrum* p) => IsValid(p);
+    internal static bool IsActive(Centrum* p) => CentreLibraries(p, out bool all).Length > 0;
 
-    internal static bool cph(Centrum* p)
+    internal static bool IsValid(Centrum* p)
     {
         CentreLibraries(p, out bool all);
         return all;
@@ -67,21 +67,21 @@ internal unsafe partial class Module1
 
     // Reloading the configuration re-reads the setting; reloading the locations re-reads the
     // server's store. Both succeed when the centre is then valid.
-    internal static bool cqf(Centrum* p)
+    internal static bool ReloadLibraryConfig(Centrum* p)
     {
         SetString((ATL.StringHandle*)p, Environment.GetEnvironmentVariable("CONTENT_LIBRARIES"));
-        return cph(p);
+        return IsValid(p);
     }
 
-    internal static bool cqg(Centrum* p)
+    internal static bool ReloadLibraryLocations(Centrum* p)
     {
         ContentServiceMethods.InvalidateCache(EngineContext());
-        return cph(p);
+        return IsValid(p);
     }
 
     // libIDs holds library InternalNames; false when the server lacks one of them. The language
     // and the local path are not used.
-    internal static bool dpr(CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc)
+    internal static bool LoadMergedToc(CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc)
     {
         Guid[] ids = new Guid[((long*)libIDs)[1]];
         for (int i = 0; i < ids.Length; i++)
@@ -94,37 +94,37 @@ internal unsafe partial class Module1
         return true;
     }
 
-    internal static void dqs(HWND__* hWnd) => asyncWindow = hWnd;
+    internal static void SetAsyncWindow(HWND__* hWnd) => asyncWindow = hWnd;
 
-    // A library is active and valid when the server has a library of its attach name.
-    internal static bool cwb(C4.Library* p) => cvu(p) != null;
-    internal static bool cwc(C4.Library* p) => cvu(p) != null;
+    // A library is online, cached and valid when the server has a library of its attach name.
+    internal static bool IsOnline(C4.Library* p) => FindServerLibrary(p) != null;
+    internal static bool IsCached(C4.Library* p) => FindServerLibrary(p) != null;
 
-    internal static C4.Library* cvu(C4.Library* p)
+    internal static C4.Library* FindServerLibrary(C4.Library* p)
     {
         string name = new string(*(char**)GetLibraryName(p));
         return Array.Exists(KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(EngineContext(), null, KnowledgeLibraryServiceMethods.CurrentPartitionId), library => library.Name == name) ? p : null;
     }
 
-    internal static bool cwd(C4.Library* p) => p != null;
+    internal static bool IsValid(C4.Library* p) => p != null;
     internal static ATL.StringHandle* GetLibraryName(C4.Library* p) => (ATL.StringHandle*)p;
-    internal static Application* fwu() => application != null ? application : application = (Application*)memset(@new(8), 0, 8);
+    internal static Application* GetActiveApplication() => application != null ? application : application = (Application*)memset(@new(8), 0, 8);
 
     // libraryID is the library's attach name, as the server addresses it.
-    internal static CEncapFamily* egp(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings)
+    internal static CEncapFamily* CreateEncapFamily(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings)
     {
         return doq(libraryID, familyID) ? (CEncapFamily*)memset(@new(8), 0, 8) : null;
     }
 
-    internal static AFX_MSGMAP* dyg() => messageMap != null ? messageMap : messageMap = (AFX_MSGMAP*)memset(@new(8), 0, 8);
+    internal static AFX_MSGMAP* GetThisMessageMap() => messageMap != null ? messageMap : messageMap = (AFX_MSGMAP*)memset(@new(8), 0, 8);
 
     // With no main window the message loop ends at once and the instance exits.
-    internal static void gcx(CWinApp* p) => gcy(p);
+    internal static void Run(CWinApp* p) => ExitInstance(p);
 
     // Exiting releases the centre and the async window.
-    internal static void gcy(CWinApp* p)
+    internal static void ExitInstance(CWinApp* p)
     {
-        dua();
-        duc();
+        ReleaseCentrum();
+        ReleaseAsyncWindow();
     }
 }
