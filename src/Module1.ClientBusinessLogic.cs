@@ -342,7 +342,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Writes the family's "Icon" aspect to path through doo. An empty library id returns false
+    /// Writes the family's "Icon" aspect to path through SaveBytesToFile. An empty library id returns false
     /// before any server call. A bad GUID is caught and returns false.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
@@ -369,7 +369,7 @@ internal partial class Module1
             Debug.WriteLine(ex.ToString());
             return false;
         }
-        return doo(array, path);
+        return SaveBytesToFile(array, path);
     }
 
     /// <summary>
@@ -883,7 +883,7 @@ internal partial class Module1
 
     internal unsafe static int GetUserSecurityInfo(CClientBusinessLogic* p, long* userID, ATL.StringHandle* Ticket, ATL.StringHandle* RemoteHost, ATL.StringHandle* UserName, ATL.StringHandle* Password, ATL.StringHandle* KnowledgeVault, AccessOptionEnum* AccessOption, bool* CanEdit)
     {
-        gcc(userID, Ticket, RemoteHost, UserName, Password, KnowledgeVault, AccessOption, CanEdit);
+        GetSignedInUserInfo(userID, Ticket, RemoteHost, UserName, Password, KnowledgeVault, AccessOption, CanEdit);
         return 0;
     }
 
@@ -943,12 +943,12 @@ internal partial class Module1
 
     internal unsafe static int CheckLibraryMoniker(CClientBusinessLogic* p, char* libraryName, char* moniker)
     {
-        return !doq(libraryName, moniker) ? 1 : 0;
+        return !LibraryHasMoniker(libraryName, moniker) ? 1 : 0;
     }
 
     internal unsafe static int SetFamilyActiveState(CClientBusinessLogic* p, char* libraryID, char* familyId, [MarshalAs(UnmanagedType.U1)] bool bActive)
     {
-        return dqo(libraryID, familyId, bActive);
+        return SetFamilyActive(libraryID, familyId, bActive);
     }
 
     internal unsafe static int ManageFamilyChanges(CClientBusinessLogic* p, char* changeDescXML, HWND__* handle)
@@ -1306,7 +1306,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool doo(byte[] data, char* path)
+    internal unsafe static bool SaveBytesToFile(byte[] data, char* path)
     {
         if (data == null || data.Length == 0)
         {
@@ -1328,7 +1328,7 @@ internal partial class Module1
     /// True when the library (by attach name) holds the family whose id the moniker is.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool doq(char* libraryName, char* moniker)
+    internal unsafe static bool LibraryHasMoniker(char* libraryName, char* moniker)
     {
         try
         {
@@ -1345,7 +1345,7 @@ internal partial class Module1
     /// libraryId is the library's attach name, handed to the server as SaveFamilyIcon hands its
     /// libraryId. E_FAIL for an unknown library or family.
     /// </summary>
-    internal unsafe static int dqo(char* libraryId, char* familyId, [MarshalAs(UnmanagedType.U1)] bool bActive)
+    internal unsafe static int SetFamilyActive(char* libraryId, char* familyId, [MarshalAs(UnmanagedType.U1)] bool bActive)
     {
         try
         {
@@ -1364,7 +1364,7 @@ internal partial class Module1
     /// ticket made of name and vault; the anonymous user id 0, read-only access and no ticket.
     /// The vault is the store's file name, the host this machine.
     /// </summary>
-    internal unsafe static void gcc(long* userID, ATL.StringHandle* ticket, ATL.StringHandle* remoteHost, ATL.StringHandle* userName, ATL.StringHandle* password, ATL.StringHandle* knowledgeVault, AccessOptionEnum* accessOption, bool* canEdit)
+    internal unsafe static void GetSignedInUserInfo(long* userID, ATL.StringHandle* ticket, ATL.StringHandle* remoteHost, ATL.StringHandle* userName, ATL.StringHandle* password, ATL.StringHandle* knowledgeVault, AccessOptionEnum* accessOption, bool* canEdit)
     {
         SecurityContext securityContext = new SignInUtil().GetSecurityContext();
         string vault = Path.GetFileNameWithoutExtension(Environment.GetEnvironmentVariable("CONTENT_SERVER_STORE"));

@@ -132,7 +132,7 @@ internal partial class Module1
             CategoryParameter[] parameters = new CategoryParameter[schemaParameters.Length];
             for (int i = 0; i < schemaParameters.Length; i++)
             {
-                parameters[i] = czh(schemaParameters[i]);
+                parameters[i] = ConvertCategoryParameter(schemaParameters[i]);
             }
             category.CategoryParameter = parameters;
         }
@@ -180,7 +180,7 @@ internal partial class Module1
             if (name == "DisplayName")
             {
                 category.DisplayName1 = attribute.Value;
-                category.DisplayName = czf(attribute.Value);
+                category.DisplayName = ToLocalizedValues(attribute.Value);
             }
             // An empty or unparsable InternalName gets a fresh Guid, so each parse of such XML
             // yields a different identity. If the attribute is absent, InternalName keeps its
@@ -281,7 +281,7 @@ internal partial class Module1
             if (attribute.Name == "DisplayName")
             {
                 parameter.DisplayName1 = attribute.Value;
-                parameter.DisplayName = czf(attribute.Value);
+                parameter.DisplayName = ToLocalizedValues(attribute.Value);
             }
             if (attribute.Name == "ValueType")
             {
@@ -426,7 +426,7 @@ internal partial class Module1
         return null;
     }
 
-    internal static Value[] czf(string displayName)
+    internal static Value[] ToLocalizedValues(string displayName)
     {
         Value value = new Value();
         value.lang = System.Globalization.CultureInfo.CurrentUICulture.Name;
@@ -438,7 +438,7 @@ internal partial class Module1
     /// Converts a schema parameter as ConvertCategory converts a category: the schema attributes
     /// first, then any extra XML attributes, Attributes null when there are none.
     /// </summary>
-    internal static CategoryParameter czh(CategoryParameterType schemaParameter)
+    internal static CategoryParameter ConvertCategoryParameter(CategoryParameterType schemaParameter)
     {
         CategoryParameter parameter = new CategoryParameter();
         parameter.InternalName = new Guid(schemaParameter.InternalName);
@@ -477,7 +477,7 @@ internal partial class Module1
             parameter.CategoryParameter1 = new CategoryParameter[schemaParameter.CategoryParameter.Length];
             for (int i = 0; i < schemaParameter.CategoryParameter.Length; i++)
             {
-                parameter.CategoryParameter1[i] = czh(schemaParameter.CategoryParameter[i]);
+                parameter.CategoryParameter1[i] = ConvertCategoryParameter(schemaParameter.CategoryParameter[i]);
             }
         }
         return parameter;

@@ -113,7 +113,7 @@ internal unsafe partial class Module1
     // libraryID is the library's attach name, as the server addresses it.
     internal static CEncapFamily* CreateEncapFamily(Application* pApp, uint dwAppCookie, char* familyID, char* libraryID, bool bWorkWithAllLang, bool bDownloadAllFamStrings)
     {
-        return doq(libraryID, familyID) ? (CEncapFamily*)memset(@new(8), 0, 8) : null;
+        return LibraryHasMoniker(libraryID, familyID) ? (CEncapFamily*)memset(@new(8), 0, 8) : null;
     }
 
     internal static AFX_MSGMAP* GetThisMessageMap() => messageMap != null ? messageMap : messageMap = (AFX_MSGMAP*)memset(@new(8), 0, 8);
