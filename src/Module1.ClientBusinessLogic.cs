@@ -55,12 +55,12 @@ internal partial class Module1
 
     internal unsafe static void ResetListHead(NativeLayouts.NativeBlock16Part35* p)
     {
-        dhv((NativeLayouts.NativeBlock16Part09*)p, (NativeLayouts.ListHeadBase*)p);
+        DestroyList((NativeLayouts.NativeBlock16Part09*)p, (NativeLayouts.ListHeadBase*)p);
     }
 
     internal unsafe static void ReleaseStringBuffer(NativeLayouts.NativeBlock16Part56* p)
     {
-        fwr((ATL.StringHandle*)p);
+        ReleaseString((ATL.StringHandle*)p);
     }
 
     internal unsafe static void ReleaseListContainer(NativeLayouts.NativeBlock16Part25* p)
@@ -70,8 +70,8 @@ internal partial class Module1
 
     internal unsafe static void FreeListContainer(NativeLayouts.NativeBlock16Part25* p)
     {
-        dhx((NativeLayouts.ListContainerBase*)p, *(long*)p);
-        csv(*(long*)p, 24ul);
+        DestroyListNodes((NativeLayouts.ListContainerBase*)p, *(long*)p);
+        FreeBlock(*(long*)p, 24ul);
     }
 
     internal unsafe static NativeLayouts.NativeBlock8Part05* InitListIterator(NativeLayouts.NativeBlock8Part05* p, NativeLayouts.Sized48Block079* _Pnode, NativeLayouts.NativeBlock16Part09* _Plist)
@@ -101,13 +101,13 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            dav(num);
+            @delete((void*)num);
         }
     }
 
     internal unsafe static void DestroyListProxy(NativeLayouts.ListProxy* p)
     {
-        dij((NativeLayouts.ListProxyBase*)p);
+        DestroyList((NativeLayouts.ListProxyBase*)p);
     }
 
     /// <summary>
@@ -118,49 +118,49 @@ internal partial class Module1
     {
         if (_Newcapacity > 2305843009213693951L)
         {
-            dbz();
+            ThrowLengthError();
         }
-        dik(p, _Newcapacity);
+        Reallocate(p, _Newcapacity);
     }
 
     internal unsafe static void DestroyNodeList(NativeLayouts.Sized16Block098* p)
     {
-        djk((NativeLayouts.NodeListBase*)p);
+        DestroyList((NativeLayouts.NodeListBase*)p);
     }
 
     internal unsafe static void DestroyMapNodes(NativeLayouts.Sized16Block121* p)
     {
-        djj((NativeLayouts.MapNodeBase*)p);
+        DestroyTree((NativeLayouts.MapNodeBase*)p);
     }
 
     internal unsafe static void DestroyMapHead(NativeLayouts.Sized16Block119* p)
     {
-        djk((NativeLayouts.NodeListBase*)p);
+        DestroyList((NativeLayouts.NodeListBase*)p);
     }
 
     internal unsafe static void ReleaseSetBase(NativeLayouts.NativeBlock16Part53* p)
     {
-        csp((NativeLayouts.NativeBlock16Part11*)p, (NativeLayouts.SetBaseHead*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part11*)p, (NativeLayouts.SetBaseHead*)p);
     }
 
     internal unsafe static void ClearSetNodes(NativeLayouts.NativeBlock16Slot31* p)
     {
-        dme((NativeLayouts.NativeBlock16Part03*)p, (NativeLayouts.SetNodeHeadAlt*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part03*)p, (NativeLayouts.SetNodeHeadAlt*)p);
     }
 
     internal unsafe static void ClearMapTree(NativeLayouts.NativeBlock16Part52* p)
     {
-        dmd((NativeLayouts.NativeBlock16Part08*)p, (NativeLayouts.MapTreeHeadAlt*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part08*)p, (NativeLayouts.MapTreeHeadAlt*)p);
     }
 
     internal unsafe static void DestroyMapNode(NativeLayouts.NativeBlock24Slot01* p)
     {
-        dlq(p);
+        DestroyVector(p);
     }
 
     internal unsafe static void ClearSetBuckets(NativeLayouts.SetBucketHead* p)
     {
-        dme((NativeLayouts.NativeBlock16Part03*)p, (NativeLayouts.SetNodeHeadAlt*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part03*)p, (NativeLayouts.SetNodeHeadAlt*)p);
     }
 
     internal unsafe static NativeLayouts.NativeBlock8Part04* InitMapIterator(NativeLayouts.NativeBlock8Part04* p, NativeLayouts.Sized80Block078* _Pnode, NativeLayouts.NativeBlock16Part08* _Plist)
@@ -176,7 +176,7 @@ internal partial class Module1
 
     internal unsafe static void FreeBrowseIdArray(NativeLayouts.BrowseIdAllocator* p, ADSK_CMAPI.CBrowseId** _Ptr, ulong _Count)
     {
-        csv((void*)_Ptr, _Count * 8uL);
+        @delete(_Ptr, _Count * 8uL);
     }
 
     internal unsafe static void DestroyBrowseIdRange(ADSK_CMAPI.CBrowseId** _First, ADSK_CMAPI.CBrowseId** _Last, NativeLayouts.BrowseIdAllocator* _Al)
@@ -185,17 +185,17 @@ internal partial class Module1
 
     internal unsafe static void ReleaseStringVector(NativeLayouts.Sized16Block095* p)
     {
-        dnb((NativeLayouts.StringVectorBase*)p);
+        DestroyList((NativeLayouts.StringVectorBase*)p);
     }
 
     internal unsafe static void ReleaseStringVectorBase(NativeLayouts.Sized16Block116* p)
     {
-        dnb((NativeLayouts.StringVectorBase*)p);
+        DestroyList((NativeLayouts.StringVectorBase*)p);
     }
 
     internal unsafe static void ReleaseStringMap(NativeLayouts.Sized16Block120* p)
     {
-        dns((NativeLayouts.StringMapBase*)p);
+        DestroyTree((NativeLayouts.StringMapBase*)p);
     }
 
     internal unsafe static void FreeWideBufferIfSet(NativeLayouts.WideBufferHolder* p)
@@ -203,7 +203,7 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            cys(num);
+            @delete((void*)num);
         }
     }
 
@@ -211,9 +211,9 @@ internal partial class Module1
     {
         if (_Newcapacity > 2305843009213693951L)
         {
-            cyz();
+            ThrowLengthError();
         }
-        doe(p, _Newcapacity);
+        Reallocate(p, _Newcapacity);
     }
 
     /// <summary>
@@ -226,7 +226,7 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            cxl(num);
+            ReleaseBstrData(num);
             *(long*)p = 0L;
         }
         _bstr_t.Data_t* newData = (_bstr_t.Data_t*)@new(24ul);
@@ -235,14 +235,14 @@ internal partial class Module1
         {
             if (newData != null)
             {
-                data = cxk(newData, s, false);
+                data = ConstructBstrData(newData, s, false);
             }
             else
             {
                 data = null;
             }
             // The flag is set only after construction returns, so the finally block frees the raw
-            // block only when cxk threw.
+            // block only when ConstructBstrData threw.
             constructed = true;
         }
         finally
@@ -338,12 +338,12 @@ internal partial class Module1
 
     internal unsafe static void DestroyFamilyMapBase(NativeLayouts.NativeBlock16Part48* p)
     {
-        dri((NativeLayouts.NativeBlock16Part22*)p, (NativeLayouts.StringTreeBase*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part22*)p, (NativeLayouts.StringTreeBase*)p);
     }
 
     /// <summary>
-    /// Writes the family's "Icon" aspect to path through SaveBytesToFile. An empty library id returns false
-    /// before any server call. A bad GUID is caught and returns false.
+    /// Writes the family's "Icon" aspect to path through SaveBytesToFile. An empty library id
+    /// returns false before any server call. A bad GUID is caught and returns false.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool SaveFamilyIcon(char* libraryId, char* familyGuidStr, char* path)
@@ -605,12 +605,12 @@ internal partial class Module1
 
     internal unsafe static void ReleaseStringTreeRoot(NativeLayouts.StringTreeRoot* p)
     {
-        dri((NativeLayouts.NativeBlock16Part22*)p, (NativeLayouts.StringTreeBase*)p);
+        DestroyTree((NativeLayouts.NativeBlock16Part22*)p, (NativeLayouts.StringTreeBase*)p);
     }
 
     internal unsafe static void ReleaseWideStringList(NativeLayouts.NativeBlock24Slot06* p)
     {
-        dra(p);
+        DestroyVector(p);
     }
 
     internal unsafe static NativeLayouts.NativeBlock8Part20* InitWithStringArg(NativeLayouts.NativeBlock8Part20* p, ATL.StringHandle* _Parg, NativeLayouts._Container_base0* _Pvector)
@@ -627,22 +627,22 @@ internal partial class Module1
 
     internal unsafe static void FreeCategoryParameterValues(NativeLayouts.CategoryValueHolder* p, CategoryParameterValue* _Ptr, ulong _Count)
     {
-        csv((void*)_Ptr, _Count * 48uL);
+        @delete(_Ptr, _Count * 48uL);
     }
 
     internal unsafe static void ReleaseCategoryBuffer(CategoryBuffer* p)
     {
-        drs(p);
+        DestroyVector(p);
     }
 
     internal unsafe static void ReleaseCategoryTreeBase(NativeLayouts.Sized16Block134* p)
     {
-        drp((NativeLayouts.CategoryTreeBase*)p);
+        DestroyTree((NativeLayouts.CategoryTreeBase*)p);
     }
 
     internal unsafe static void ReleaseCategoryTreeNodes(NativeLayouts.Sized16Block124* p)
     {
-        dsj((NativeLayouts.CategoryTreeNodeBase*)p);
+        DestroyTree((NativeLayouts.CategoryTreeNodeBase*)p);
     }
 
     /// <summary>
@@ -691,17 +691,17 @@ internal partial class Module1
 
     internal unsafe static void ReleaseFileSpecVector(NativeLayouts.NativeBlock24Slot09* p)
     {
-        dvc(p);
+        DestroyVector(p);
     }
 
     internal unsafe static void ReleaseLibraryNameVector(NativeLayouts.NativeBlock16Part28* p)
     {
-        dvg(p);
+        DestroyList(p);
     }
 
     internal unsafe static void ReleaseCategoryVector(NativeLayouts.NativeBlock24Slot08* p)
     {
-        dvh(p);
+        DestroyVector(p);
     }
 
     internal unsafe static NativeLayouts.NativeBlock8Part25* InitVectorIteratorArg(NativeLayouts.NativeBlock8Part25* p, NativeLayouts.NativeBlock48Part01* _Parg, NativeLayouts._Container_base0* _Pvector)
@@ -724,12 +724,12 @@ internal partial class Module1
 
     internal unsafe static void FreeCategoryArray(NativeLayouts.CategoryArrayHolder* p, NativeLayouts.NativeBlock48Part01* _Ptr, ulong _Count)
     {
-        csv((void*)_Ptr, _Count * 48uL);
+        @delete(_Ptr, _Count * 48uL);
     }
 
     internal unsafe static void FreeNameArray(NativeLayouts.NameArrayHolder* p, NativeLayouts.NativeBlock16Part28* _Ptr, ulong _Count)
     {
-        csv((void*)_Ptr, _Count * 16uL);
+        @delete(_Ptr, _Count * 16uL);
     }
 
     internal unsafe static void FreeBufferIfSet(NativeLayouts.BufferHolderAlt* p)
@@ -737,7 +737,7 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            dax(num);
+            @delete((void*)num);
         }
     }
 
@@ -746,7 +746,7 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            daw(num);
+            @delete((void*)num);
         }
     }
 
@@ -757,18 +757,18 @@ internal partial class Module1
     {
         if (_Newcapacity > 768614336404564650L)
         {
-            dwk();
+            ThrowLengthError();
         }
-        dwl(p, _Newcapacity);
+        Reallocate(p, _Newcapacity);
     }
 
     internal unsafe static void ReserveBytesChecked(NativeLayouts.NativeBlock24Slot02* p, ulong _Newcapacity)
     {
         if (_Newcapacity > 768614336404564650L)
         {
-            dcd();
+            ThrowLengthError();
         }
-        dwm(p, _Newcapacity);
+        Reallocate(p, _Newcapacity);
     }
 
     internal unsafe static CInvAppUtil* AssignInvAppUtil(CInvAppUtil* p, CInvAppUtil* A_0)
@@ -783,13 +783,13 @@ internal partial class Module1
 
     internal unsafe static InvDocCollection* CopyDocCollection(InvDocCollection* p, InvDocCollection* A_0)
     {
-        fws((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
+        CopyString((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
         return p;
     }
 
     internal unsafe static InvDocCollection* MoveDocCollection(InvDocCollection* p, InvDocCollection* A_0)
     {
-        fwq((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
+        MoveString((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
         return p;
     }
 
@@ -967,9 +967,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool HasBraceEnclosure(ATL.StringHandle* v)
     {
-        int openIndex = gap(v, '{', 0);
+        int openIndex = FindChar(v, '{', 0);
         bool result;
-        if (openIndex >= 0 && gap(v, '}', openIndex) > openIndex)
+        if (openIndex >= 0 && FindChar(v, '}', openIndex) > openIndex)
         {
             result = true;
         }
@@ -997,7 +997,7 @@ internal partial class Module1
 
     internal unsafe static void ReleaseLibraryStrings(NativeLayouts.NativeBlock24Slot12* p)
     {
-        edw(p);
+        DestroyVector(p);
     }
 
     internal unsafe static Documents* GetDocuments(DocumentsPtr* p)
@@ -1013,7 +1013,7 @@ internal partial class Module1
 
     internal unsafe static void ReleaseDocumentsList(NativeLayouts.DocumentsListHolder* p)
     {
-        edx(p);
+        DestroyList(p);
     }
 
     internal unsafe static Document* GetDocument(NativeRefHandle* p)
@@ -1036,7 +1036,7 @@ internal partial class Module1
     internal unsafe static bool IsSingleChar(ATL.StringHandle* str1, [MarshalAs(UnmanagedType.U2)] char ch2)
     {
         int num;
-        if (gdd((ATL.StringHandleBase*)str1) == 1 && gav((ATL.StringHandleBase*)str1, 0) == ch2)
+        if (GetStringLength((ATL.StringHandleBase*)str1) == 1 && GetCharAt((ATL.StringHandleBase*)str1, 0) == ch2)
         {
             num = 1;
         }
@@ -1072,7 +1072,7 @@ internal partial class Module1
 
     internal unsafe static void FreeStringArray(NativeLayouts.StringArrayHolder* p, char** _Ptr, ulong _Count)
     {
-        csv((void*)_Ptr, _Count * 8uL);
+        @delete(_Ptr, _Count * 8uL);
     }
 
     /// <summary>
@@ -1081,7 +1081,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int ResizeSafeArray(ATL.SafeArrayHolder* p, tagSAFEARRAYBOUND* pBound)
     {
-        if (!eef(p))
+        if (!HasSafeArray(p))
         {
             return -2147467259;
         }
@@ -1097,7 +1097,7 @@ internal partial class Module1
 
     internal unsafe static void ReleaseStringPool(StringPoolHolder* p)
     {
-        eep(p);
+        DestroyVector(p);
     }
 
     internal unsafe static void DestroyStringRange(char** _First, char** _Last, NativeLayouts.StringArrayHolder* _Al)
@@ -1114,7 +1114,7 @@ internal partial class Module1
 
     internal unsafe static void ReleaseMapRoot(NativeLayouts.NativeBlock16Part02* p)
     {
-        efo((NativeLayouts.MapRootBase*)p);
+        DestroyTree((NativeLayouts.MapRootBase*)p);
     }
 
     internal unsafe static uint GetAppTimeout(CWinApp* p)
@@ -1152,13 +1152,13 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U2)]
     internal static char GetDecimalSeparator(EDecimalSeparatorOption eDecimalSeparator)
     {
-        // Only the low byte of the option is used. Values other than 1 and 2 use the separator gcv
-        // returns.
+        // Only the low byte of the option is used. Values other than 1 and 2 use the culture's
+        // separator.
         return unchecked((byte)eDecimalSeparator) switch
         {
             1 => '.', 
             2 => ',', 
-            _ => gcv(), 
+            _ => GetCultureDecimalSeparator(), 
         };
     }
 
@@ -1231,7 +1231,7 @@ internal partial class Module1
             {
                 if (newData != null)
                 {
-                    data = cxk(newData, null, false);
+                    data = ConstructBstrData(newData, null, false);
                 }
                 else
                 {
@@ -1268,7 +1268,7 @@ internal partial class Module1
         {
             if (newData != null)
             {
-                data = cxk(newData, p, s);
+                data = ConstructBstrData(newData, p, s);
             }
             else
             {
@@ -1290,7 +1290,7 @@ internal partial class Module1
         ulong num = (ulong)(*(long*)p);
         if (num != 0ul)
         {
-            cxl(num);
+            ReleaseBstrData(num);
             *(long*)p = 0L;
         }
         *(long*)p = (long)data;

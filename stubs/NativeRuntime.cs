@@ -73,13 +73,7 @@ internal unsafe partial class Module1
     internal static void* @new(ulong size) => (void*)Marshal.AllocHGlobal((IntPtr)(long)size);
     internal static void @delete(void* p) => Marshal.FreeHGlobal((IntPtr)p);
     internal static void @delete(void* p, ulong size) => @delete(p);
-    internal static void csv(void* p, ulong size) => @delete(p);
-    internal static void csv(long p, ulong size) => @delete((void*)p);
     internal static void FreeBlock(long p, ulong size) => @delete((void*)p);
-    internal static void dav(ulong p) => @delete((void*)p);
-    internal static void daw(ulong p) => @delete((void*)p);
-    internal static void dax(ulong p) => @delete((void*)p);
-    internal static void cys(ulong p) => @delete((void*)p);
 
     // C runtime.
     internal static void* memcpy(void* destination, void* source, ulong size)
@@ -115,7 +109,7 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    internal static char gcv() => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
+    internal static char GetCultureDecimalSeparator() => System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator[0];
 
     // Errors.
     internal static void _com_issue_error(int hr) => throw new COMException(null, hr);
@@ -128,11 +122,7 @@ internal unsafe partial class Module1
 
     internal static void AfxThrowMemoryException() => throw new OutOfMemoryException();
     internal static void AfxThrowInvalidArgException() => throw new ArgumentException();
-    internal static void dbz() => ThrowLengthError();
-    internal static void cyz() => ThrowLengthError();
-    internal static void dwk() => ThrowLengthError();
-    internal static void dcd() => ThrowLengthError();
-    static void ThrowLengthError() => throw new InvalidOperationException("vector<T> too long");
+    internal static void ThrowLengthError() => throw new InvalidOperationException("vector<T> too long");
 
     // CString.
     static char* CopyText(char* text)
@@ -144,7 +134,6 @@ internal unsafe partial class Module1
     }
 
     static char* TextOf(void* handle) => *(char**)handle;
-    internal static void fwr(ATL.StringHandle* p) => ReleaseString(p);
 
     internal static void ReleaseString(ATL.StringHandle* p)
     {
@@ -153,9 +142,9 @@ internal unsafe partial class Module1
         *(char**)p = null;
     }
 
-    internal static void fws(ATL.StringHandle* p, ATL.StringHandle* source) => *(char**)p = CopyText(TextOf(source));
+    internal static void CopyString(ATL.StringHandle* p, ATL.StringHandle* source) => *(char**)p = CopyText(TextOf(source));
 
-    internal static void fwq(ATL.StringHandle* p, ATL.StringHandle* source)
+    internal static void MoveString(ATL.StringHandle* p, ATL.StringHandle* source)
     {
         *(char**)p = TextOf(source);
         *(char**)source = null;
@@ -168,18 +157,18 @@ internal unsafe partial class Module1
         *(char**)p = copy;
     }
 
-    internal static int gap(ATL.StringHandle* p, char ch, int start)
+    internal static int FindChar(ATL.StringHandle* p, char ch, int start)
     {
-        int length = gdd((ATL.StringHandleBase*)p);
+        int length = GetStringLength((ATL.StringHandleBase*)p);
         for (int i = start; i < length; i++)
             if (TextOf(p)[i] == ch)
                 return i;
         return -1;
     }
 
-    internal static int gdd(ATL.StringHandleBase* p) => (int)wcslen(TextOf(p));
-    internal static char gav(ATL.StringHandleBase* p, int index) => TextOf(p)[index];
-    internal static bool HasContent(ATL.StringHandleBase* p) => gdd(p) > 0;
+    internal static int GetStringLength(ATL.StringHandleBase* p) => (int)wcslen(TextOf(p));
+    internal static char GetCharAt(ATL.StringHandleBase* p, int index) => TextOf(p)[index];
+    internal static bool HasContent(ATL.StringHandleBase* p) => GetStringLength(p) > 0;
     internal static char* GetStringBuffer(ATL.StringHandleBase* p) => TextOf(p) != null ? TextOf(p) : emptyText;
 
     internal static int CompareString(ATL.StringHandle* p, char* text)
@@ -215,15 +204,15 @@ internal unsafe partial class Module1
         return data;
     }
 
-    internal static _bstr_t.Data_t* cxk(_bstr_t.Data_t* data, char* text, bool copy) => InitBstrData(data, text == null ? null : new string(text));
+    internal static _bstr_t.Data_t* ConstructBstrData(_bstr_t.Data_t* data, char* text, bool copy) => InitBstrData(data, text == null ? null : new string(text));
 
-    internal static _bstr_t.Data_t* cxk(_bstr_t.Data_t* data, _bstr_t* first, _bstr_t* second)
+    internal static _bstr_t.Data_t* ConstructBstrData(_bstr_t.Data_t* data, _bstr_t* first, _bstr_t* second)
     {
         string a = BstrText(first), b = BstrText(second);
         return InitBstrData(data, a == null && b == null ? null : a + b);
     }
 
-    internal static void cxl(ulong data)
+    internal static void ReleaseBstrData(ulong data)
     {
         long* fields = (long*)data;
         if (--fields[2] > 0)
@@ -238,7 +227,7 @@ internal unsafe partial class Module1
     // SAFEARRAY and VARIANT.
     const int E_UNEXPECTED = unchecked((int)0x8000FFFF), E_INVALIDARG = unchecked((int)0x80070057), DISP_E_ARRAYISLOCKED = unchecked((int)0x8002000D);
 
-    internal static bool eef(ATL.SafeArrayHolder* p) => *(long*)p != 0L;
+    internal static bool HasSafeArray(ATL.SafeArrayHolder* p) => *(long*)p != 0L;
 
     internal static int SafeArrayLock(long array)
     {
@@ -393,16 +382,16 @@ internal unsafe partial class Module1
 
     internal static long BuyHeadNode(NativeLayouts.NodeAllocator* p) => BuyListHead();
     internal static long BuySlotNode(NativeLayouts.SlotAllocator* p) => BuyListHead();
-    internal static void dhx(NativeLayouts.ListContainerBase* p, long head) => FreeListNodes(head);
+    internal static void DestroyListNodes(NativeLayouts.ListContainerBase* p, long head) => FreeListNodes(head);
     internal static void DestroyVariantNodes(NativeLayouts.VariantNodeAllocator* p, long head) => FreeListNodes(head);
     internal static void DestroyBstrNodes(NativeLayouts.BstrNodeAllocator* p, long head) => FreeListNodes(head);
     internal static void DestroyVariantStoreNodes(NativeLayouts.VariantStoreAllocator* p, long head) => FreeListNodes(head);
-    internal static void dhv(NativeLayouts.NativeBlock16Part09* p, NativeLayouts.ListHeadBase* a) => DestroyListAt(p);
-    internal static void dij(NativeLayouts.ListProxyBase* p) => DestroyListAt(p);
-    internal static void djk(NativeLayouts.NodeListBase* p) => DestroyListAt(p);
-    internal static void dnb(NativeLayouts.StringVectorBase* p) => DestroyListAt(p);
-    internal static void dvg(NativeLayouts.NativeBlock16Part28* p) => DestroyListAt(p);
-    internal static void edx(NativeLayouts.DocumentsListHolder* p) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.NativeBlock16Part09* p, NativeLayouts.ListHeadBase* a) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.ListProxyBase* p) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.NodeListBase* p) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.StringVectorBase* p) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.NativeBlock16Part28* p) => DestroyListAt(p);
+    internal static void DestroyList(NativeLayouts.DocumentsListHolder* p) => DestroyListAt(p);
     internal static void DestroyList(NativeLayouts.NativeBlock16Part05* p, NativeLayouts.ListNodeAllocator* a) => DestroyListAt(p);
     internal static void DestroyRange(NativeLayouts.NativeBlock16Part20* p, NativeLayouts.NodeAllocator* a) => DestroyListAt(p);
     internal static void DestroyRangeEntries(NativeLayouts.NativeBlock16Part18* p, NativeLayouts.RangeNodeAllocator* a) => DestroyListAt(p);
@@ -416,26 +405,26 @@ internal unsafe partial class Module1
     internal static void DestroyAadEntries(NativeLayouts.NativeBlock16Part19* p, NativeLayouts.AadEntryAllocator* a) => DestroyListAt(p);
     internal static void FreeRecordNodes(NativeLayouts.NativeBlock16Part34* p) => DestroyListAt(p);
     internal static void FreeSlotNodes(NativeLayouts.NativeBlock16Part29* p) => DestroyListAt(p);
-    internal static void csp(NativeLayouts.NativeBlock16Part11* p, NativeLayouts.SetBaseHead* a) => DestroyTreeAt(p);
-    internal static void dme(NativeLayouts.NativeBlock16Part03* p, NativeLayouts.SetNodeHeadAlt* a) => DestroyTreeAt(p);
-    internal static void dmd(NativeLayouts.NativeBlock16Part08* p, NativeLayouts.MapTreeHeadAlt* a) => DestroyTreeAt(p);
-    internal static void dri(NativeLayouts.NativeBlock16Part22* p, NativeLayouts.StringTreeBase* a) => DestroyTreeAt(p);
-    internal static void djj(NativeLayouts.MapNodeBase* p) => DestroyTreeAt(p);
-    internal static void dns(NativeLayouts.StringMapBase* p) => DestroyTreeAt(p);
-    internal static void drp(NativeLayouts.CategoryTreeBase* p) => DestroyTreeAt(p);
-    internal static void dsj(NativeLayouts.CategoryTreeNodeBase* p) => DestroyTreeAt(p);
-    internal static void efo(NativeLayouts.MapRootBase* p) => DestroyTreeAt(p);
-    internal static void dlq(NativeLayouts.NativeBlock24Slot01* p) => DestroyVectorAt(p);
-    internal static void dra(NativeLayouts.NativeBlock24Slot06* p) => DestroyVectorAt(p);
-    internal static void drs(CategoryBuffer* p) => DestroyVectorAt(p);
-    internal static void dvc(NativeLayouts.NativeBlock24Slot09* p) => DestroyVectorAt(p);
-    internal static void dvh(NativeLayouts.NativeBlock24Slot08* p) => DestroyVectorAt(p);
-    internal static void edw(NativeLayouts.NativeBlock24Slot12* p) => DestroyVectorAt(p);
-    internal static void eep(StringPoolHolder* p) => DestroyVectorAt(p);
-    internal static void dik(NativeLayouts.NativeBlock24Slot03* p, ulong capacity) => ReallocateVector(p, capacity, 8);
-    internal static void doe(NativeLayouts.NativeBlock24Slot04* p, ulong capacity) => ReallocateVector(p, capacity, 8);
-    internal static void dwl(NativeLayouts.ElementVector* p, ulong capacity) => ReallocateVector(p, capacity, 24);
-    internal static void dwm(NativeLayouts.NativeBlock24Slot02* p, ulong capacity) => ReallocateVector(p, capacity, 24);
+    internal static void DestroyTree(NativeLayouts.NativeBlock16Part11* p, NativeLayouts.SetBaseHead* a) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.NativeBlock16Part03* p, NativeLayouts.SetNodeHeadAlt* a) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.NativeBlock16Part08* p, NativeLayouts.MapTreeHeadAlt* a) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.NativeBlock16Part22* p, NativeLayouts.StringTreeBase* a) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.MapNodeBase* p) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.StringMapBase* p) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.CategoryTreeBase* p) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.CategoryTreeNodeBase* p) => DestroyTreeAt(p);
+    internal static void DestroyTree(NativeLayouts.MapRootBase* p) => DestroyTreeAt(p);
+    internal static void DestroyVector(NativeLayouts.NativeBlock24Slot01* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(NativeLayouts.NativeBlock24Slot06* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(CategoryBuffer* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(NativeLayouts.NativeBlock24Slot09* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(NativeLayouts.NativeBlock24Slot08* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(NativeLayouts.NativeBlock24Slot12* p) => DestroyVectorAt(p);
+    internal static void DestroyVector(StringPoolHolder* p) => DestroyVectorAt(p);
+    internal static void Reallocate(NativeLayouts.NativeBlock24Slot03* p, ulong capacity) => ReallocateVector(p, capacity, 8);
+    internal static void Reallocate(NativeLayouts.NativeBlock24Slot04* p, ulong capacity) => ReallocateVector(p, capacity, 8);
+    internal static void Reallocate(NativeLayouts.ElementVector* p, ulong capacity) => ReallocateVector(p, capacity, 24);
+    internal static void Reallocate(NativeLayouts.NativeBlock24Slot02* p, ulong capacity) => ReallocateVector(p, capacity, 24);
     internal static void DestroyElement(NativeLayouts.ListNodeValue* p) => ReleaseString((ATL.StringHandle*)p);
 
     // Handle holders: the held handle is cleared.
