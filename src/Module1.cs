@@ -18,12 +18,12 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsCentrumReady(Centrum* p)
     {
-        return IsReady(p) ? true : false;
+        return IsReady(p);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsCentrumActive(Centrum* p)
     {
-        return IsActive(p) ? true : false;
+        return IsActive(p);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool TryLoadLibraryCatalog(Centrum* p, CStringArray* libIDs, char* szLanguage, char* szLocalPath, CComBSTR* bstrMToc)
@@ -45,7 +45,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLibraryActive(Library* p)
     {
-        return IsOnline(p) || IsCached(p) ? true : false;
+        return IsOnline(p) || IsCached(p);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLibraryValid(Library* p)
@@ -188,7 +188,7 @@ internal partial class Module1
             if (name == "InternalName")
             {
                 Guid internalName = default(Guid);
-                if (!string.IsNullOrEmpty(Convert.ToString(attribute.Value)) && Guid.TryParse(Convert.ToString(attribute.Value), out internalName))
+                if (!string.IsNullOrEmpty(attribute.Value) && Guid.TryParse(attribute.Value, out internalName))
                 {
                     category.InternalName = internalName;
                 }
@@ -198,10 +198,10 @@ internal partial class Module1
                 }
             }
             // Revision stays Guid.Empty unless RevisionId holds a parseable Guid.
-            if (name == "RevisionId" && !string.IsNullOrEmpty(Convert.ToString(attribute.Value)))
+            if (name == "RevisionId" && !string.IsNullOrEmpty(attribute.Value))
             {
                 Guid revision = default(Guid);
-                if (Guid.TryParse(Convert.ToString(attribute.Value), out revision))
+                if (Guid.TryParse(attribute.Value, out revision))
                 {
                     category.Revision = revision;
                 }
@@ -234,7 +234,7 @@ internal partial class Module1
             // The icon is loaded from the file named by FullFileName and saved back into memory,
             // so the stored value is the icon's bytes as base64, not the path. If the File element
             // lacks FullFileName, this throws a NullReferenceException.
-            using (Icon icon = new Icon(iconFileNode.Attributes["FullFileName"].Value.ToString()))
+            using (Icon icon = new Icon(iconFileNode.Attributes["FullFileName"].Value))
             using (MemoryStream stream = new MemoryStream())
             {
                 icon.Save(stream);
@@ -384,9 +384,7 @@ internal partial class Module1
         // data.
         try
         {
-            string namespaceUri = "http://www.autodesk.com/msd/plm/schema/library";
-            string objectType = "Family";
-            return PackageMarshaler.FromProxyObject(ContentServiceMethods.GetAllObjectData(signIn.SecurityContext, libraryName, familyGuid, namespaceUri, objectType, (string[][])null));
+            return PackageMarshaler.FromProxyObject(ContentServiceMethods.GetAllObjectData(signIn.SecurityContext, libraryName, familyGuid, LibrarySchemaNamespace, "Family", (string[][])null));
         }
         catch (Exception)
         {
@@ -401,7 +399,7 @@ internal partial class Module1
         }
         // Only the first object and its first object type are read. If either array is empty, this
         // throws.
-        PackagePacket packet = package.Objects[0].ObjectTypes[0].GetPacket("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library", null);
+        PackagePacket packet = package.Objects[0].ObjectTypes[0].GetPacket("ClientRevision", LibrarySchemaNamespace, null);
         if (packet == null)
         {
             return null;
