@@ -22,26 +22,26 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool SetClientRevisionAspect(CFamWedge* p, Package package, string familyRevision, string sourceFamilyRevision)
     {
-        if ((object)package != null && !(familyRevision == (string)null) && !(sourceFamilyRevision == (string)null))
+        if (package != null && familyRevision != null && sourceFamilyRevision != null)
         {
             // Only the first type of the first object is tagged; the package must hold at least
             // one of each or this throws.
             PackageObjectType objectType = package.Objects[0].ObjectTypes[0];
             // Any existing packet is removed first, so the package never holds two ClientRevision
             // packets.
-            if ((object)objectType.GetPacket("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library", (string)null) != null)
+            if (objectType.GetPacket("ClientRevision", LibrarySchemaNamespace, null) != null)
             {
-                objectType.RemoveAspect("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library", (string)null);
+                objectType.RemoveAspect("ClientRevision", LibrarySchemaNamespace, null);
             }
             // The packet body is a lone root element with the two revisions as attributes, e.g.
             // <ClientRevision ClientFamilyRevision="3" SourceFamilyRevision="2"/>.
             XmlDocument xmlDocument = new XmlDocument();
             XmlElement element = xmlDocument.CreateElement("ClientRevision");
-            xmlDocument.AppendChild((XmlNode)element);
+            xmlDocument.AppendChild(element);
             element.SetAttribute("ClientFamilyRevision", familyRevision);
             element.SetAttribute("SourceFamilyRevision", sourceFamilyRevision);
-            PackagePacket packagePacket = objectType.AddPacket("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library");
-            if ((object)packagePacket == null)
+            PackagePacket packagePacket = objectType.AddPacket("ClientRevision", LibrarySchemaNamespace);
+            if (packagePacket == null)
             {
                 // At this point the old packet has already been removed, so a false result leaves
                 // the type with no ClientRevision packet.
@@ -98,10 +98,10 @@ internal partial class Module1
 
     internal unsafe static void FreeIfAllocated(NativeLayouts.BufferHolder* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong buffer = (ulong)(*(long*)p);
+        if (buffer != 0ul)
         {
-            @delete((void*)num);
+            @delete((void*)buffer);
         }
     }
 
@@ -200,10 +200,10 @@ internal partial class Module1
 
     internal unsafe static void FreeWideBufferIfSet(NativeLayouts.WideBufferHolder* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong buffer = (ulong)(*(long*)p);
+        if (buffer != 0ul)
         {
-            @delete((void*)num);
+            @delete((void*)buffer);
         }
     }
 
@@ -223,10 +223,10 @@ internal partial class Module1
     internal unsafe static void AssignBstrFromString(_bstr_t* p, char* s)
     {
         _bstr_t.Data_t* data;
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong oldData = (ulong)(*(long*)p);
+        if (oldData != 0ul)
         {
-            ReleaseBstrData(num);
+            ReleaseBstrData(oldData);
             *(long*)p = 0L;
         }
         _bstr_t.Data_t* newData = (_bstr_t.Data_t*)@new(24ul);
@@ -249,7 +249,7 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                @delete((void*)newData);
+                @delete(newData);
             }
         }
         *(long*)p = (long)data;
@@ -269,8 +269,7 @@ internal partial class Module1
         {
             try
             {
-                Guid guid2 = new Guid(new string(value));
-                guid = guid2;
+                guid = new Guid(new string(value));
             }
             catch (Exception)
             {
@@ -309,28 +308,27 @@ internal partial class Module1
     internal unsafe static int ResolveLibraryLongId(char* libraryId, int* libLongId)
     {
         SecurityContext anonymousSecurityContext = new SignInUtil().GetAnonymousSecurityContext();
-        Guid[] array = new Guid[1];
-        Guid guid = ParseGuidOrEmpty(libraryId);
-        array[0] = guid;
+        Guid[] libraryIds = new Guid[1];
+        libraryIds[0] = ParseGuidOrEmpty(libraryId);
         // ParseGuidOrEmpty maps null and malformed input to Guid.Empty, so this one test rejects
         // both before any server call.
-        if (array[0].Equals(Guid.Empty))
+        if (libraryIds[0].Equals(Guid.Empty))
         {
             return -2147467259;
         }
-        KnowledgeLibrary[] array2 = null;
+        KnowledgeLibrary[] libraries = null;
         try
         {
-            array2 = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(anonymousSecurityContext, array, KnowledgeLibraryServiceMethods.CurrentPartitionId);
+            libraries = KnowledgeLibraryServiceMethods.FindKnowledgeLibraries(anonymousSecurityContext, libraryIds, KnowledgeLibraryServiceMethods.CurrentPartitionId);
         }
         catch (Exception ex)
         {
             Debug.WriteLine(ex.ToString());
             return -2147467259;
         }
-        if (array2 != null && array2.Length >= 1)
+        if (libraries != null && libraries.Length >= 1)
         {
-            *libLongId = (int)array2[0].Id;
+            *libLongId = (int)libraries[0].Id;
             return 0;
         }
         return -2147467259;
@@ -348,28 +346,24 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool SaveFamilyIcon(char* libraryId, char* familyGuidStr, char* path)
     {
-        Guid guid;
         SecurityContext anonymousSecurityContext = new SignInUtil().GetAnonymousSecurityContext();
-        string text = new string(libraryId);
-        if (string.IsNullOrEmpty(text))
+        string library = new string(libraryId);
+        if (string.IsNullOrEmpty(library))
         {
             return false;
         }
-        byte[] array = null;
+        byte[] iconData = null;
         try
         {
             // An empty index selects the icon aspect without naming an entry.
-            string empty = string.Empty;
-            string text2 = "Icon";
-            guid = new Guid(new string(familyGuidStr));
-            ContentServiceMethods.GetFamilyAspect(anonymousSecurityContext, text, guid, text2, empty, out array);
+            ContentServiceMethods.GetFamilyAspect(anonymousSecurityContext, library, new Guid(new string(familyGuidStr)), "Icon", string.Empty, out iconData);
         }
         catch (Exception ex)
         {
             Debug.WriteLine(ex.ToString());
             return false;
         }
-        return SaveBytesToFile(array, path);
+        return SaveBytesToFile(iconData, path);
     }
 
     /// <summary>
@@ -380,22 +374,17 @@ internal partial class Module1
     internal unsafe static bool ExportFamilyTemplates(char* libraryId, char* familyGuidStr, char* path)
     {
         SecurityContext anonymousSecurityContext = new SignInUtil().GetAnonymousSecurityContext();
-        string text = new string(libraryId);
-        if (string.IsNullOrEmpty(text))
+        string library = new string(libraryId);
+        if (string.IsNullOrEmpty(library))
         {
             return false;
         }
-        string[] array = null;
+        string[] indexes = null;
         try
         {
-            string text2 = "http://www.autodesk.com/msd/plm/schema/library";
-            string typeNamespace = text2;
-            string text3 = "Family";
-            string text4 = text2;
-            Guid guid = new Guid(new string(familyGuidStr));
             // The namespace string serves both as the object namespace and as the type namespace
             // for the "Family" type.
-            array = ContentServiceMethods.GetObjectDataIndexes(anonymousSecurityContext, text, guid, text4, text3, typeNamespace, "Template");
+            indexes = ContentServiceMethods.GetObjectDataIndexes(anonymousSecurityContext, library, new Guid(new string(familyGuidStr)), LibrarySchemaNamespace, "Family", LibrarySchemaNamespace, "Template");
         }
         catch (Exception ex)
         {
@@ -403,20 +392,20 @@ internal partial class Module1
             return false;
         }
         // A null index list fails, but an empty one returns true with nothing written.
-        if (array == null)
+        if (indexes == null)
         {
             return false;
         }
-        string text5 = new string(path);
-        if (string.IsNullOrEmpty(text5))
+        string folder = new string(path);
+        if (string.IsNullOrEmpty(folder))
         {
             return false;
         }
-        if (!Directory.Exists(text5))
+        if (!Directory.Exists(folder))
         {
             try
             {
-                Directory.CreateDirectory(text5);
+                Directory.CreateDirectory(folder);
             }
             catch (Exception ex)
             {
@@ -424,47 +413,44 @@ internal partial class Module1
                 return false;
             }
         }
-        byte[] array3 = null;
+        byte[] data = null;
         FamilyAspect familyAspect = null;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < indexes.Length; i++)
         {
             // Both are reset each pass so a failed fetch never writes the previous template's
             // bytes.
-            array3 = null;
+            data = null;
             familyAspect = null;
             try
             {
-                string text6 = array[i];
-                string aspectName = "Template";
-                Guid guid5 = new Guid(new string(familyGuidStr));
                 // The template entry is fetched by one index name from the list above. The
                 // aspect's own Index, not the requested name, decides the file name.
-                familyAspect = ContentServiceMethods.GetFamilyAspect(anonymousSecurityContext, text, guid5, aspectName, text6, out array3);
+                familyAspect = ContentServiceMethods.GetFamilyAspect(anonymousSecurityContext, library, new Guid(new string(familyGuidStr)), "Template", indexes[i], out data);
             }
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.ToString());
                 continue;
             }
-            if (array3 == null || (object)familyAspect == null)
+            if (data == null || familyAspect == null)
             {
                 continue;
             }
             // Index comes from the server, so the file is written only if it lands inside the
             // target folder.
-            string text7 = ResolvePathInFolder(text5, familyAspect.Index);
-            if (text7 == null)
+            string file = ResolvePathInFolder(folder, familyAspect.Index);
+            if (file == null)
             {
                 Debug.WriteLine("Template index does not name a file in the target folder: " + familyAspect.Index);
                 continue;
             }
             // Clearing attributes first lets FileMode.Create overwrite a read-only file left by an
             // earlier export.
-            if (File.Exists(text7))
+            if (File.Exists(file))
             {
                 try
                 {
-                    File.SetAttributes(text7, FileAttributes.Normal);
+                    File.SetAttributes(file, FileAttributes.Normal);
                 }
                 catch (Exception ex)
                 {
@@ -478,7 +464,7 @@ internal partial class Module1
             BinaryWriter binaryWriter = null;
             try
             {
-                fileStream = new FileStream(text7, FileMode.Create);
+                fileStream = new FileStream(file, FileMode.Create);
                 binaryWriter = new BinaryWriter(fileStream);
             }
             catch (Exception ex)
@@ -488,7 +474,7 @@ internal partial class Module1
             }
             // The writer and stream are closed only on success. If Write throws, the exception
             // leaves this method with the file still open.
-            binaryWriter.Write(array3);
+            binaryWriter.Write(data);
             binaryWriter.Close();
             fileStream.Close();
         }
@@ -542,11 +528,8 @@ internal partial class Module1
     {
         try
         {
-            string text = new string(szLibraryAttachName);
-            string text2 = new string(szDomainName);
-            string text3 = new string(szCategoryId);
             SecurityContext securityContext = new SignInUtil().GetSecurityContext();
-            ContentServiceMethods.DeleteCategory(securityContext, text, text2, text3);
+            ContentServiceMethods.DeleteCategory(securityContext, new string(szLibraryAttachName), new string(szDomainName), new string(szCategoryId));
         }
         catch (Exception ex)
         {
@@ -559,8 +542,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsSignedInAnonymously()
     {
-        SignInUtil signInUtil = new SignInUtil();
-        return signInUtil.IsSignedInAsAnonymous_Quiet();
+        return new SignInUtil().IsSignedInAsAnonymous_Quiet();
     }
 
     /// <summary>
@@ -579,28 +561,17 @@ internal partial class Module1
             CopyFamToLibProc copyFamToLibProc = new CopyFamToLibProc(securityContext, true, handle);
             result = copyFamToLibProc.ManageFamilies(changeDescriptionInputString);
         }
-        catch (Exception value)
+        catch (Exception ex)
         {
-            Debug.WriteLine(value.ToString());
+            Debug.WriteLine(ex.ToString());
             return -2147467259;
         }
-        int result2;
-        if (!result)
-        {
-            result2 = 1;
-        }
-        else
-        {
-            result2 = 0;
-        }
-        return result2;
+        return result ? 0 : 1;
     }
 
     internal static void InvalidateContentCache()
     {
-        SignInUtil signInUtil = new SignInUtil();
-        SecurityContext anonymousSecurityContext = signInUtil.GetAnonymousSecurityContext();
-        ContentServiceMethods.InvalidateCache(anonymousSecurityContext);
+        ContentServiceMethods.InvalidateCache(new SignInUtil().GetAnonymousSecurityContext());
     }
 
     internal unsafe static void ReleaseStringTreeRoot(NativeLayouts.StringTreeRoot* p)
@@ -653,10 +624,10 @@ internal partial class Module1
     {
         // Unsigned subtraction wraps values below 'A' to large numbers, so one comparison checks
         // both ends of the range.
-        uint num = nCode - 65u;
-        if (num <= 25u)
+        uint offset = nCode - 65u;
+        if (offset <= 25u)
         {
-            return (int)num;
+            return (int)offset;
         }
         if (nCode - 97u <= 25u)
         {
@@ -734,19 +705,19 @@ internal partial class Module1
 
     internal unsafe static void FreeBufferIfSet(NativeLayouts.BufferHolderAlt* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong buffer = (ulong)(*(long*)p);
+        if (buffer != 0ul)
         {
-            @delete((void*)num);
+            @delete((void*)buffer);
         }
     }
 
     internal unsafe static void FreeBufferIfAllocated(NativeLayouts.BufferHolderBase* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong buffer = (ulong)(*(long*)p);
+        if (buffer != 0ul)
         {
-            @delete((void*)num);
+            @delete((void*)buffer);
         }
     }
 
@@ -897,35 +868,32 @@ internal partial class Module1
         {
             return 0;
         }
-        bool flag = IsSignedInAnonymously();
-        if (!flag)
+        if (!IsSignedInAnonymously())
         {
             return -2147467259;
         }
-        Centrum* ptr = GetCentrum();
+        Centrum* pCentrum = GetCentrum();
         if (bLibConfigChanged)
         {
             // The result of this call is not used; only the null test below guards the pointer.
-            IsCentrumReady(ptr);
+            IsCentrumReady(pCentrum);
         }
-        if (ptr == null)
+        if (pCentrum == null)
         {
-            return unchecked((int)2147549183);
+            return E_UNEXPECTED;
         }
         if (bLibConfigChanged)
         {
-            bool flag2 = ReloadLibraryConfig(ptr);
-            if (!flag2)
+            if (!ReloadLibraryConfig(pCentrum))
             {
-                return unchecked((int)2147549183);
+                return E_UNEXPECTED;
             }
         }
         if (bLibLocationsConfigChanged)
         {
-            bool flag3 = ReloadLibraryLocations(ptr);
-            if (!flag3)
+            if (!ReloadLibraryLocations(pCentrum))
             {
-                return unchecked((int)2147549183);
+                return E_UNEXPECTED;
             }
         }
         return 0;
@@ -933,12 +901,12 @@ internal partial class Module1
 
     internal unsafe static int VerifyLibraryCenter(CClientBusinessLogic* p)
     {
-        Centrum* ptr = GetCentrum();
-        if (ptr == null)
+        Centrum* pCentrum = GetCentrum();
+        if (pCentrum == null)
         {
-            return unchecked((int)2147549183);
+            return E_UNEXPECTED;
         }
-        return IsValid(ptr) ? 0 : unchecked((int)2147549183);
+        return IsValid(pCentrum) ? 0 : E_UNEXPECTED;
     }
 
     internal unsafe static int CheckLibraryMoniker(CClientBusinessLogic* p, char* libraryName, char* moniker)
@@ -968,16 +936,7 @@ internal partial class Module1
     internal unsafe static bool HasBraceEnclosure(ATL.StringHandle* v)
     {
         int openIndex = FindChar(v, '{', 0);
-        bool result;
-        if (openIndex >= 0 && FindChar(v, '}', openIndex) > openIndex)
-        {
-            result = true;
-        }
-        else
-        {
-            result = false;
-        }
-        return result;
+        return openIndex >= 0 && FindChar(v, '}', openIndex) > openIndex;
     }
 
     /// <summary>
@@ -986,10 +945,10 @@ internal partial class Module1
     /// </summary>
     internal unsafe static ReferenceKeyManager* GetReferenceKeyManager(ReferenceKeyManagerPtr* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong manager = (ulong)(*(long*)p);
+        if (manager != 0ul)
         {
-            return (ReferenceKeyManager*)num;
+            return (ReferenceKeyManager*)manager;
         }
         _com_issue_error(-2147467261);
         return null;
@@ -1002,10 +961,10 @@ internal partial class Module1
 
     internal unsafe static Documents* GetDocuments(DocumentsPtr* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong documents = (ulong)(*(long*)p);
+        if (documents != 0ul)
         {
-            return (Documents*)num;
+            return (Documents*)documents;
         }
         _com_issue_error(-2147467261);
         return null;
@@ -1018,10 +977,10 @@ internal partial class Module1
 
     internal unsafe static Document* GetDocument(NativeRefHandle* p)
     {
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong document = (ulong)(*(long*)p);
+        if (document != 0ul)
         {
-            return (Document*)num;
+            return (Document*)document;
         }
         _com_issue_error(-2147467261);
         return null;
@@ -1035,16 +994,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool IsSingleChar(ATL.StringHandle* str1, [MarshalAs(UnmanagedType.U2)] char ch2)
     {
-        int num;
-        if (GetStringLength((ATL.StringHandleBase*)str1) == 1 && GetCharAt((ATL.StringHandleBase*)str1, 0) == ch2)
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return (byte)num != 0;
+        return GetStringLength((ATL.StringHandleBase*)str1) == 1 && GetCharAt((ATL.StringHandleBase*)str1, 0) == ch2;
     }
 
     /// <summary>
@@ -1054,10 +1004,10 @@ internal partial class Module1
     internal unsafe static int UnlockAndDestroySafeArray(ATL.SafeArrayHolder* p)
     {
         int result = 0;
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong array = (ulong)(*(long*)p);
+        if (array != 0ul)
         {
-            result = SafeArrayUnlock(num);
+            result = SafeArrayUnlock(array);
             if (result >= 0)
             {
                 result = SafeArrayDestroy(*(long*)p);
@@ -1174,8 +1124,7 @@ internal partial class Module1
         }
         if (_Destination == null)
         {
-            int* ptr = _errno();
-            *ptr = 22;
+            *_errno() = 22;
             _invalid_parameter_noinfo();
             return 22;
         }
@@ -1187,15 +1136,13 @@ internal partial class Module1
         memset(_Destination, 0, _DestinationSize);
         if (_Source == null)
         {
-            int* ptr2 = _errno();
-            *ptr2 = 22;
+            *_errno() = 22;
             _invalid_parameter_noinfo();
             return 22;
         }
         if (_DestinationSize < _SourceSize)
         {
-            int* ptr3 = _errno();
-            *ptr3 = 34;
+            *_errno() = 34;
             _invalid_parameter_noinfo();
             return 34;
         }
@@ -1243,7 +1190,7 @@ internal partial class Module1
             {
                 if (!constructed)
                 {
-                    @delete((void*)newData);
+                    @delete(newData);
                 }
             }
             *(long*)p = (long)data;
@@ -1280,17 +1227,17 @@ internal partial class Module1
         {
             if (!constructed)
             {
-                @delete((void*)newData);
+                @delete(newData);
             }
         }
         if (data == null)
         {
             _com_issue_error(-2147024882);
         }
-        ulong num = (ulong)(*(long*)p);
-        if (num != 0ul)
+        ulong oldData = (ulong)(*(long*)p);
+        if (oldData != 0ul)
         {
-            ReleaseBstrData(num);
+            ReleaseBstrData(oldData);
             *(long*)p = 0L;
         }
         *(long*)p = (long)data;
