@@ -125,42 +125,42 @@ internal partial class Module1
     {
         // Multiplied in 64 bits so a large nSrcLen cannot wrap before the range check. Anything
         // above int.MaxValue fails through ThrowIfFailed.
-        long ar = nSrcLen * 4L;
-        if (ar > 2147483647L)
+        long scaledLength = nSrcLen * 4L;
+        if (scaledLength > int.MaxValue)
         {
             ThrowIfFailed(-2147467259);
         }
         // Four output characters for every three input bytes, rounded down. For example, 10 bytes
         // give 40 / 3 = 13.
-        int p = (int)(ar / 3L);
+        int length = (int)(scaledLength / 3L);
         if ((dwFlags & 1u) == 0u)
         {
             // Without bit 1, the leftover bytes (nSrcLen mod 3) are added back. For 10 bytes this
-            // adds 1, so p becomes 14.
-            p += nSrcLen - nSrcLen / 3 * 3;
+            // adds 1, so length becomes 14.
+            length += nSrcLen - nSrcLen / 3 * 3;
         }
         // Output lines are 76 characters long. lineCount always counts one more line than the full
-        // ones, even when p divides evenly.
-        int v = p / 76;
-        int lineCount = v + 1;
-        int t = p - v * 76;
-        if (t != 0)
+        // ones, even when length divides evenly.
+        int fullLines = length / 76;
+        int lineCount = fullLines + 1;
+        int lastLineLength = length - fullLines * 76;
+        if (lastLineLength != 0)
         {
             // A partial last line is rounded up to a whole 4-character group. Continuing the
-            // example, 14 has remainder 2, so 2 is added and p becomes 16.
-            int s = t % 4;
-            if (s != 0)
+            // example, 14 has remainder 2, so 2 is added and length becomes 16.
+            int partialGroup = lastLineLength % 4;
+            if (partialGroup != 0)
             {
-                p += 4 - s;
+                length += 4 - partialGroup;
             }
         }
         if ((dwFlags & 2u) == 0u)
         {
             // Without bit 2, each line gets two line-break characters. For the 10-byte example, 16
             // + 1 * 2 = 18.
-            p += lineCount * 2;
+            length += lineCount * 2;
         }
-        return p;
+        return length;
     }
 
     internal static unsafe void DisposeEntries(NativeLayouts.NativeBlock16Part42* p)
@@ -195,27 +195,27 @@ internal partial class Module1
 
     internal static unsafe Indexer.Generator.ColInfo* CreateColumnInfo(Indexer.Generator* pGen, char* szName)
     {
-        Indexer.Generator.ColInfo* p;
+        Indexer.Generator.ColInfo* info;
         // The 96 bytes are the raw size of a ColInfo block. The construction result goes through
         // "constructed" so the memory is freed if ConstructColumnInfo throws.
-        Indexer.Generator.ColInfo* s = (Indexer.Generator.ColInfo*)@new(96ul);
+        Indexer.Generator.ColInfo* block = (Indexer.Generator.ColInfo*)@new(96ul);
         bool constructed = false;
         try
         {
-            p = s != null ? ConstructColumnInfo(s) : null;
+            info = block != null ? ConstructColumnInfo(block) : null;
             constructed = true;
         }
         finally
         {
             if (!constructed)
             {
-                delete((void*)s);
+                @delete(block);
             }
         }
-        // Runs after the try block, so a throw here does not free the block. p is null if the
+        // Runs after the try block, so a throw here does not free the block. info is null if the
         // allocation returned null.
-        InitializeColumnInfo(p, pGen, szName);
-        return p;
+        InitializeColumnInfo(info, pGen, szName);
+        return info;
     }
 
     internal static unsafe void ReleaseRecord(NativeLayouts.NativeBlock16Part34* p)
@@ -232,10 +232,10 @@ internal partial class Module1
     {
         // The first 8 bytes of the handle hold the interface pointer. A null pointer raises
         // E_POINTER through _com_issue_error instead of returning null.
-        ulong s = (ulong)(*(long*)p);
-        if (s != 0ul)
+        ulong units = (ulong)(*(long*)p);
+        if (units != 0ul)
         {
-            return (UnitsOfMeasure*)s;
+            return (UnitsOfMeasure*)units;
         }
         _com_issue_error(-2147467261);
         return null;
@@ -500,7 +500,7 @@ internal partial class Module1
             SecurityContext context = su.GetAnonymousSecurityContext();
             string libraryName = new string(GetStringBuffer((ATL.StringHandleBase*)GetLibraryName(pSourceLib)));
             Guid familyGuid = new Guid(new string(sourceFamID));
-            Package package = PackageMarshaler.FromProxyObject(ContentServiceMethods.GetObjectData(context, libraryName, familyGuid, LibrarySchemaNamespace, "Family", LibrarySchemaNamespace, "NewFamilyXML", (string)null));
+            Package package = PackageMarshaler.FromProxyObject(ContentServiceMethods.GetObjectData(context, libraryName, familyGuid, LibrarySchemaNamespace, "Family", LibrarySchemaNamespace, "NewFamilyXML", null));
             PackageObjectType objectType = package.Objects[0].ObjectTypes[0];
             string[] indexes = ContentServiceMethods.GetObjectDataIndexes(context, libraryName, familyGuid, LibrarySchemaNamespace, "Family", LibrarySchemaNamespace, "FamilyStrings");
             if (indexes != null)
@@ -596,9 +596,9 @@ internal partial class Module1
             {
                 return true;
             }
-            if (objectType.GetPacket("HealthStatus", LibrarySchemaNamespace, (string)null) != null)
+            if (objectType.GetPacket("HealthStatus", LibrarySchemaNamespace, null) != null)
             {
-                objectType.RemoveAspect("HealthStatus", LibrarySchemaNamespace, (string)null);
+                objectType.RemoveAspect("HealthStatus", LibrarySchemaNamespace, null);
             }
             return true;
         }
@@ -619,7 +619,7 @@ internal partial class Module1
             // set.
             status.SetAttribute("Value", "0");
         }
-        PackagePacket packet = objectType.GetPacket("HealthStatus", LibrarySchemaNamespace, (string)null);
+        PackagePacket packet = objectType.GetPacket("HealthStatus", LibrarySchemaNamespace, null);
         if (packet == null)
         {
             packet = objectType.AddPacket("HealthStatus", LibrarySchemaNamespace);
@@ -630,7 +630,7 @@ internal partial class Module1
 
     internal static bool HasSourceRevision(Package package)
     {
-        PackagePacket packet = package.Objects[0].ObjectTypes[0].GetPacket("ClientRevision", LibrarySchemaNamespace, (string)null);
+        PackagePacket packet = package.Objects[0].ObjectTypes[0].GetPacket("ClientRevision", LibrarySchemaNamespace, null);
         if (packet != null)
         {
             XmlDocument document = packet.Data.GetDataXML();
@@ -653,7 +653,7 @@ internal partial class Module1
     internal static bool UpdateClientRevision(Package package, string newSrcFamilyRevision)
     {
         PackageObjectType objectType = package.Objects[0].ObjectTypes[0];
-        PackagePacket packet = objectType.GetPacket("ClientRevision", LibrarySchemaNamespace, (string)null);
+        PackagePacket packet = objectType.GetPacket("ClientRevision", LibrarySchemaNamespace, null);
         string sourceRevision = null;
         if (packet != null)
         {
@@ -668,7 +668,7 @@ internal partial class Module1
             }
             // The old packet is removed before a new one is added, so only one ClientRevision
             // packet remains.
-            objectType.RemoveAspect("ClientRevision", LibrarySchemaNamespace, (string)null);
+            objectType.RemoveAspect("ClientRevision", LibrarySchemaNamespace, null);
         }
         if (string.IsNullOrEmpty(sourceRevision) && !string.IsNullOrEmpty(newSrcFamilyRevision))
         {
@@ -692,7 +692,7 @@ internal partial class Module1
         byte[] data = null;
         try
         {
-            aspect = ContentServiceMethods.GetFamilyAspect(su.GetAnonymousSecurityContext(), sourceLibName, srcFamID, "ClientRevision", (string)null, out data);
+            aspect = ContentServiceMethods.GetFamilyAspect(su.GetAnonymousSecurityContext(), sourceLibName, srcFamID, "ClientRevision", null, out data);
         }
         catch (Exception ex)
         {
@@ -900,10 +900,10 @@ internal partial class Module1
         {
             AfxThrowInvalidArgException();
         }
-        char* p = *pElement2;
+        char* text = *pElement2;
         // Returns 1 when the strings compare equal and 0 otherwise, in the form of a match
         // predicate rather than an ordering.
-        return CompareString(pElement1, p) == 0 ? 1 : 0;
+        return CompareString(pElement1, text) == 0 ? 1 : 0;
     }
 
     internal static unsafe CMonikerUtility* GetMonikerUtility(CMonikerUtility* p, CMonikerUtility* A_0)
@@ -939,10 +939,10 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void RevokeMessageFilter(CDisableOLEBusyDialog* p)
     {
-        ulong s = (ulong)(*(long*)p);
-        if (s != 0ul)
+        ulong filter = (ulong)(*(long*)p);
+        if (filter != 0ul)
         {
-            CoRegisterMessageFilter((IMessageFilter*)s, null);
+            CoRegisterMessageFilter((IMessageFilter*)filter, null);
             AssignMessageFilter((ATL.MessageFilterHandle*)p, null);
         }
     }
