@@ -269,7 +269,7 @@ internal partial class CopyFamToLibProc
 
         // Walk up from the current category node and add it and its ancestor categories.
         System.Xml.XmlElement childNode = (System.Xml.XmlElement)tNode;
-        if (childNode.Name is string name && name == "Category")
+        if (childNode.Name == "Category")
         {
             do
             {
@@ -299,12 +299,12 @@ internal partial class CopyFamToLibProc
                 if (!m_AllSelItems.Contains(id))
                     m_AllSelItems.Add(id);
 
-                if (childNd.Name is string nm && nm == "Category")
+                if (childNd.Name == "Category")
                     m_SelItemIsFam[id] = false;
-                else if (childNd.Name is string nme && nme == "FamilyReference")
+                else if (childNd.Name == "FamilyReference")
                     m_SelItemIsFam[id] = true;
 
-                if (childNd.Name is string n && n == "Category")
+                if (childNd.Name == "Category")
                     PrepareCatsAndFamsForMove(id);
             }
         }
