@@ -640,12 +640,12 @@ internal partial class Module1
         return (nCode == 43) ? 62 : ((nCode == 47) ? 63 : 64);
     }
 
-    internal unsafe static CCategoryTreeUtil* AssignCategoryTree(CCategoryTreeUtil* p, CCategoryTreeUtil* A_0)
+    internal unsafe static CCategoryTreeUtil* AssignCategoryTree(CCategoryTreeUtil* p, CCategoryTreeUtil* source)
     {
         return p;
     }
 
-    internal unsafe static CCategoryTreeUtil* AssignCategoryTreeCopy(CCategoryTreeUtil* p, CCategoryTreeUtil* A_0)
+    internal unsafe static CCategoryTreeUtil* AssignCategoryTreeCopy(CCategoryTreeUtil* p, CCategoryTreeUtil* source)
     {
         return p;
     }
@@ -742,25 +742,25 @@ internal partial class Module1
         Reallocate(p, _Newcapacity);
     }
 
-    internal unsafe static CInvAppUtil* AssignInvAppUtil(CInvAppUtil* p, CInvAppUtil* A_0)
+    internal unsafe static CInvAppUtil* AssignInvAppUtil(CInvAppUtil* p, CInvAppUtil* source)
     {
         return p;
     }
 
-    internal unsafe static FontUtil* AssignFontUtil(FontUtil* p, FontUtil* A_0)
+    internal unsafe static FontUtil* AssignFontUtil(FontUtil* p, FontUtil* source)
     {
         return p;
     }
 
-    internal unsafe static InvDocCollection* CopyDocCollection(InvDocCollection* p, InvDocCollection* A_0)
+    internal unsafe static InvDocCollection* CopyDocCollection(InvDocCollection* p, InvDocCollection* source)
     {
-        CopyString((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
+        CopyString((ATL.StringHandle*)p, (ATL.StringHandle*)source);
         return p;
     }
 
-    internal unsafe static InvDocCollection* MoveDocCollection(InvDocCollection* p, InvDocCollection* A_0)
+    internal unsafe static InvDocCollection* MoveDocCollection(InvDocCollection* p, InvDocCollection* source)
     {
-        MoveString((ATL.StringHandle*)p, (ATL.StringHandle*)A_0);
+        MoveString((ATL.StringHandle*)p, (ATL.StringHandle*)source);
         return p;
     }
 
@@ -1149,7 +1149,7 @@ internal partial class Module1
         return 22;
     }
 
-    internal unsafe static CEnvUtil* AssignEnvUtil(CEnvUtil* p, CEnvUtil* A_0)
+    internal unsafe static CEnvUtil* AssignEnvUtil(CEnvUtil* p, CEnvUtil* source)
     {
         return p;
     }

@@ -906,12 +906,12 @@ internal partial class Module1
         return CompareString(pElement1, text) == 0 ? 1 : 0;
     }
 
-    internal static unsafe CMonikerUtility* GetMonikerUtility(CMonikerUtility* p, CMonikerUtility* A_0)
+    internal static unsafe CMonikerUtility* GetMonikerUtility(CMonikerUtility* p, CMonikerUtility* source)
     {
         return p;
     }
 
-    internal static unsafe CMonikerUtility* GetMonikerUtilityRef(CMonikerUtility* p, CMonikerUtility* A_0)
+    internal static unsafe CMonikerUtility* GetMonikerUtilityRef(CMonikerUtility* p, CMonikerUtility* source)
     {
         return p;
     }

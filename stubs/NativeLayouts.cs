@@ -1,6 +1,6 @@
-// Stand-in: the native half's container and holder layouts (MSVC library types in the original
-// binary), as opaque blocks whose size comes from the name where it has one; the functions in
-// NativeRuntime.cs read and write them by offset.
+// Stand-in: the native half's container and holder layouts (MSVC library types), as opaque
+// blocks whose size comes from the name where it has one; the functions in NativeRuntime.cs read
+// and write them by offset.
 using System.Runtime.InteropServices;
 
 internal static class NativeLayouts
