@@ -933,10 +933,10 @@ internal partial class Module1
     /// True only when a '}' follows the first '{'.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool HasBraceEnclosure(ATL.StringHandle* v)
+    internal unsafe static bool HasBraceEnclosure(ATL.StringHandle* text)
     {
-        int openIndex = FindChar(v, '{', 0);
-        return openIndex >= 0 && FindChar(v, '}', openIndex) > openIndex;
+        int openIndex = FindChar(text, '{', 0);
+        return openIndex >= 0 && FindChar(text, '}', openIndex) > openIndex;
     }
 
     /// <summary>
